@@ -1,0 +1,194 @@
+using System;
+using BuddyData;
+using BuddyUI;
+using System.IO;
+using BuddyUI.RoadWarriorService;
+using System.Collections.Generic;
+using BuddyData.PKI;
+using System.Threading;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace BuddyOperation
+{
+    static class Logging
+    {
+        private const string sSource = "IP-Granite Buddy";
+        private const string sLog = "Application";
+
+        private static readonly List<Tuple<string, ConnectionLog>> ConnectionLogList = new List<Tuple<string, ConnectionLog>>();
+        private static bool waiting = false;
+
+        public static async void ConnectionLog(TokenIDs ids, int connection, ConnectionLog log)
+        {
+            ConnectionToken token = null;
+            try
+            {
+                token = IPGSystemCollection.Instance.getConnectionToken(ids.SystemID, ids.CertificateID, ids.ProfileID);
+            }
+            catch
+            {
+                return;
+            }
+            if (token == null || !token.isUsable())
+                return;
+
+            var connections = token.Profile.getOrderedConnections();
+            if (connection < 0 || connection >= connections.Count)
+                return;
+            
+            var path = string.Copy(token.getLogPath());
+            var source = string.Empty;
+            source = string.Copy(connections[connection].GatewayAddress + ":" + connections[connection].PortString);
+            lock (ConnectionLogList)
+            {
+                ConnectionLogList.Add(new Tuple<string, ConnectionLog>(source, log));
+            }
+            if (waiting)
+                return;
+
+            await Task.Run(() => WriteConnectionLog(path));
+        }
+
+        private static void WriteConnectionLog(string path)
+        {
+            waiting = true;
+            try
+            { 
+                while (ConnectionLogList?.Count > 0)
+                {
+                    if (Math.Abs((DateTime.Now - ConnectionLogList[0].Item2.LogTime).Seconds) > 1.2)
+                    {
+                        string line;
+                        lock (ConnectionLogList)
+                        {
+                            ConnectionLogList.Sort((x, y) => x.Item2.LogMsgSequence.CompareTo(y.Item2.LogMsgSequence));
+                            line = ConnectionLogList?[0].Item2.LogTime.ToString("yyyy/MM/dd HH:mm:ss (zzz)") + "  " + ConnectionLogList?[0].Item1 + " >  " + ConnectionLogList?[0].Item2.LogMsg;
+                            ConnectionLogList.RemoveAt(0);
+                        }
+
+                        StreamWriter sw = null;
+                        try
+                        {
+                            sw = new StreamWriter(path, true);
+                            sw.WriteLine(line);
+                        }
+                        catch 
+                        { }
+                        finally
+                        {
+                            sw?.Close();
+                        }
+                    }
+                    else
+                    {
+                        Thread.Sleep(1200);
+                    }
+                }
+            }
+            catch
+            { }
+            waiting = false;
+        }
+
+        public static void ClearConnectionLog(ConnectionToken token)
+        {
+            var path = string.Copy(token.getLogPath());
+            try
+            {
+                if (File.Exists(path))
+                    File.Delete(path);
+            }
+            catch { }
+        }
+
+        private static void AppLog(string log_description, string log_level)
+        {
+            var timestamp = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss (zzz)");
+            var line = timestamp + log_level + log_description;
+            StreamWriter sw = null;
+            try
+            {
+                sw = new StreamWriter(UtilityFunctions.GetAppLogPath(), true);
+                sw.WriteLine(line);
+            }
+            catch 
+            { }
+            finally
+            {
+                sw?.Close();
+            }
+        }
+
+        public static void AppLogError(string log_description)
+        {
+            AppLog(log_description, "   ERR:  ");
+        }
+
+        public static void AppLogWarning(string log_description)
+        {
+            AppLog(log_description, "  WARN:  ");
+        }
+
+        public static void AppLogInformation(string log_description)
+        {
+            AppLog(log_description, "  INFO:  ");
+        }
+
+        public static void CleanupAppLog()
+        {
+            var path = UtilityFunctions.GetAppLogPath();
+            var temppath = path + ".new";
+            var N = 1000;
+            try
+            {
+                using (var sr = new StreamReader(path))
+                {
+                    var lines = File.ReadAllLines(path).Length;
+                    if (N > lines)
+                        return;
+                    var start = lines - N;
+                    var p = 0;
+                    string line = null;
+                    using (var sw = new StreamWriter(temppath, false))
+                    {
+                        while (!string.IsNullOrEmpty(line = sr.ReadLine()))
+                        {
+                            if (++p > start)
+                                break;
+                        }
+                        while (!string.IsNullOrEmpty(line = sr.ReadLine()))
+                        {
+                            sw.WriteLine(line);
+                        }
+                    }
+                }
+            }
+            catch 
+            { }
+            try
+            {
+                if (File.Exists(temppath))
+                {
+                    File.Delete(path);
+                    File.Move(temppath, path);
+                }
+            }
+            catch 
+            { }
+        }
+
+        public static void EventLogError(string class_id, string function_id, string event_description)
+        {
+            ServiceComms.NewEventLog(EventLogEntryType.Error, class_id, function_id, event_description);
+        }
+        public static void EventLogWarning(string class_id, string function_id, string event_description)
+        {
+            ServiceComms.NewEventLog(EventLogEntryType.Warning, class_id, function_id, event_description);
+        }
+        public static void EventLogInformation(string class_id, string function_id, string event_description)
+        {
+            ServiceComms.NewEventLog(EventLogEntryType.Information, class_id, function_id, event_description);
+        }
+    }
+}
