@@ -7,7 +7,6 @@ using System.ServiceModel;
 using System.Threading;
 
 using IPGService;
-using IPGSecurityHelper;
 using System.Threading.Tasks;
 
 namespace RoadWarriorServiceWCF
@@ -261,7 +260,7 @@ namespace RoadWarriorServiceWCF
             if ( Token != null && Connections != null && Connections.Count > 0 )
             {
                 // Write ovpn config as needed
-                string ovpnConfig = Configuration.GenerateOvpnConfig(Token, Connections, Algorithms);
+                List<string> ovpnConfig = Configuration.GenerateOvpnConfig(Token, Connections, Algorithms);
 
                 // Start the OVPN Instance
                 RoadWarriorInstanceWrapper.StartRWInstance(ovpnConfig, "127.0.0.1", 11195);

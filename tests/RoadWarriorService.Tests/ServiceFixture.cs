@@ -1,0 +1,80 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.Threading;
+using RoadWarriorServiceWCF;
+using Xunit;
+
+namespace RoadWarriorService.Tests
+{
+  /// <summary>
+  /// Starts the built service as the README does (mono-service) and stops it when the tests are done.
+  /// </summary>
+  public sealed class ServiceFixture : IDisposable
+  {
+    public const string Address = "net.tcp://127.0.0.1:11196/RoadWarriorService";
+    private const string LockFile = "/tmp/RoadWarriorService.lock";
+
+    public static readonly string Root = findRoot();
+    public static readonly string ServiceDir = Path.Combine(Root, "002_RoadWarriorService", "bin",
+      AppDomain.CurrentDomain.BaseDirectory.Contains("/Release/") ? "Release" : "Debug", "net48");
+
+    public ServiceFixture()
+    {
+      File.Delete(LockFile);
+      Process.Start(new ProcessStartInfo("mono-service", "-l:" + LockFile + " -d:" + ServiceDir + " RoadWarriorService.exe")
+      {
+        UseShellExecute = false
+      }).WaitForExit();
+
+      for (DateTime deadline = DateTime.Now.AddSeconds(30); !isListening(); Thread.Sleep(200))
+      {
+        if (DateTime.Now > deadline)
+          throw new TimeoutException("The service did not start");
+      }
+    }
+
+    public void Dispose()
+    {
+      Process service = Process.GetProcessById(int.Parse(File.ReadAllText(LockFile).Trim()));
+      Process.Start("kill", service.Id.ToString()).WaitForExit();
+      service.WaitForExit(20000);
+    }
+
+    /// <summary>
+    /// A channel to the service, as the client's endpoint opens it.
+    /// </summary>
+    public static IRoadWarriorService Connect(IRoadWarriorServiceNotification callback)
+    {
+      NetTcpBinding binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = 1048576 };
+      binding.ReaderQuotas.MaxStringContentLength = 1048576;
+      return new DuplexChannelFactory<IRoadWarriorService>(new InstanceContext(callback), binding, Address).CreateChannel();
+    }
+
+    private static bool isListening()
+    {
+      try
+      {
+        using (new TcpClient("127.0.0.1", 11196))
+          return true;
+      }
+      catch (SocketException)
+      {
+        return false;
+      }
+    }
+
+    private static string findRoot()
+    {
+      string dir = AppDomain.CurrentDomain.BaseDirectory;
+      while (!File.Exists(Path.Combine(dir, "IPGraniteBuddy.sln")))
+        dir = Path.GetDirectoryName(dir);
+      return dir;
+    }
+  }
+
+  [CollectionDefinition("Service")]
+  public class ServiceCollection : ICollectionFixture<ServiceFixture> { }
+}
