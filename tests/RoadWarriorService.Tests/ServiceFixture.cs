@@ -16,6 +16,8 @@ namespace RoadWarriorService.Tests
   {
     public const string Address = "net.tcp://127.0.0.1:11196/RoadWarriorService";
     private const string LockFile = "/tmp/RoadWarriorService.lock";
+    public const string AssignedIP = "10.8.0.6";
+    public const string ManagementIP = "10.8.0.1";
 
     public static readonly string Root = findRoot();
     public static readonly string ServiceDir = Path.Combine(Root, "002_RoadWarriorService", "bin",
@@ -26,7 +28,13 @@ namespace RoadWarriorService.Tests
       File.Delete(LockFile);
       Process.Start(new ProcessStartInfo("mono-service", "-l:" + LockFile + " -d:" + ServiceDir + " RoadWarriorService.exe")
       {
-        UseShellExecute = false
+        UseShellExecute = false,
+        EnvironmentVariables =
+        {
+          { "LD_PRELOAD", Path.Combine(Root, "stubs", "kernel32", "libkernel32.so") },
+          { "ROADWARRIOR_TUNNEL_ASSIGNED_IP", AssignedIP },
+          { "ROADWARRIOR_TUNNEL_MANAGEMENT_IP", ManagementIP }
+        }
       }).WaitForExit();
 
       for (DateTime deadline = DateTime.Now.AddSeconds(30); !isListening(); Thread.Sleep(200))

@@ -585,7 +585,7 @@ namespace RoadWarriorServiceWCF
                         // Get this thread the security privileges needed to read the identity under which it is running
                         SessionUserConnection = WindowsIdentity.GetCurrent();
                         EventLog.WriteEntry("IP-Granite Buddy Road Warrior Service",
-                                            "Windows user connected: " + SessionUserConnection.User.ToString(), 
+                                            "Windows user connected: " + SessionUserConnection.Name, 
                                             EventLogEntryType.Information);
 
                         ConnectionState = ConnectionState_t.Connected;
