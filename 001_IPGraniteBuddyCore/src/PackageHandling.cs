@@ -14,10 +14,6 @@ using System.ServiceModel;
 using static BuddyData.Algorithms.AlgorithmDefinitions;
 using BuddyData.Algorithms;
 using BuddyData.Helpers;
-using static BuddyData.AdminData.AdminDefinitions;
-using static BuddyUI.Helpers.HelperMethods;
-using BuddyUI.Helpers;
-using WirouteChecker;
 using BuddyUI;
 using System.Security;
 

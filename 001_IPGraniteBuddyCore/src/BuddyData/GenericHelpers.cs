@@ -14,11 +14,8 @@ using ICSharpCode.SharpZipLib.BZip2;
 using static BuddyData.Algorithms.AlgorithmDefinitions;
 using BuddyData.Helpers;
 using BuddyData.Algorithms;
-using static BuddyData.AdminData.AdminDefinitions;
 using System.Dynamic;
 using BuddyUI;
-using static BuddyUI.ObservableLog;
-using Hardcodet.Wpf.TaskbarNotification;
 using System.Windows;
 
 namespace BuddyData.Helpers

@@ -8,8 +8,6 @@ using System.Security.Principal;
 using Newtonsoft.Json;
 using BuddyData.Helpers;
 using System.Windows;
-using BuddyUI.Helpers;
-using static BuddyUI.Helpers.HelperMethods;
 using BuddyUI.RoadWarriorService;
 
 namespace BuddyUI.RoadWarriorService

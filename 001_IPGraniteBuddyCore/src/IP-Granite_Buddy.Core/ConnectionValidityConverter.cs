@@ -1,5 +1,5 @@
 using System;
-using BuddyData.Connection;
+using static BuddyData.Connection;
 
 namespace BuddyUI
 {

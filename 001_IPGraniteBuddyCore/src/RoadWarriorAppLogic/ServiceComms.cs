@@ -104,7 +104,7 @@ namespace BuddyOperation
                         connErrors.Add(new ConnectionError() { ErrorMessage = Properties.Resources.srvConnErrorSERVER_POLL });
                         break;
                     case ConnectionErrorTypes.PROXY_POLL:
-                        if (BuddySettings.Instance.ProxyType != BuddySettings.ProxyTypes.None)
+                        if (BuddySettings.Instance.ProxyType != BuddySettings.ProxyTypes.NoProxy)
                             connErrors.Add(new ConnectionError() { ErrorMessage = Properties.Resources.srvConnErrorPROXY_POLL });
                         break;
                     case ConnectionErrorTypes.HOSTNAME_RESOLVE:
@@ -165,7 +165,7 @@ namespace BuddyOperation
                     MaxConnectionRetry = BuddySettings.Instance.MaxConnectionRetry,
                     RetryWaitTimeout = BuddySettings.Instance.RetryWaitTimeout
                 };
-                if (BuddySettings.Instance.ProxyType == BuddySettings.ProxyTypes.None)
+                if (BuddySettings.Instance.ProxyType == BuddySettings.ProxyTypes.NoProxy)
                     currentConn.ProxyIsEnabled = false;
                 else
                 {
@@ -459,7 +459,7 @@ namespace BuddyOperation
             }
             catch (Exception e)
             {
-                Logging.EventLogError(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.ToString(), System.Reflection.MethodBase.GetCurrentMethod().ToString(), e.Message + "\n" + e.StackTrace);
+                Logging.AppLogError(e.Message + "\n" + e.StackTrace);
                 retval = false;
             }
             controller.Close();

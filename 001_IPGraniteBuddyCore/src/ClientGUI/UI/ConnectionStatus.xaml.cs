@@ -239,7 +239,7 @@ public partial class ConnectionStatus : Window {
         cons.ConnectivityStatus = Connection.ConnectivityStatuses.Busy;
 
         bool result;
-        if ( cons.Protocol == Connection.ProtocolTypes.UDP ) {
+        if ( cons.Protocol == Connection.Protocols.UDP ) {
             result = UtilityFunctions.IsOpenVpnUdpPortOpen( cons.GatewayAddress, System.Convert.ToInt32( cons.PortString, 10 ), 5000 );
         }
         else {

@@ -7,6 +7,7 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.IO;
 using System.Text;
+using System.Globalization;
 
 using BuddyData.PKI;
 

@@ -6,7 +6,7 @@ using System.Runtime.Serialization;
 using System.Xml.Linq;
 
 using BuddyOperation;
-using BuddyOperation.PackageHandling;
+using static BuddyOperation.PackageHandling;
 
 using ICSharpCode.SharpZipLib.Tar;
 

@@ -147,7 +147,7 @@ namespace BuddyUI {
 						view_model.NewPasswordInfo = BuddyStatusIcon.Icons.Info;
 					} else {
 						view_model.NewPasswordInfo = (NewPassword.Length >= 8) ?
-							(BuddyStatusIcon.Icons.OK) :
+							(BuddyStatusIcon.Icons.Ok) :
 							(BuddyStatusIcon.Icons.Error);
 					}
 
@@ -155,7 +155,7 @@ namespace BuddyUI {
 						view_model.ConfirmPasswordInfo = BuddyStatusIcon.Icons.Info;
 					} else {
 						view_model.ConfirmPasswordInfo = (NewPassword.Equals(ConfirmPassword)) ?
-							(BuddyStatusIcon.Icons.OK) :
+							(BuddyStatusIcon.Icons.Ok) :
 							(BuddyStatusIcon.Icons.Error);
 					}
 					break;

@@ -10,7 +10,6 @@ using System.Windows.Media;
 
 using Org.BouncyCastle.Asn1.X509;
 using BuddyData.Algorithms;
-using BuddyData.IPGSystem;
 using BuddyData.PKI;
 using BuddyOperation;
 
