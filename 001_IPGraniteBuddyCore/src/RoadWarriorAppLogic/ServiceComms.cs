@@ -373,6 +373,8 @@ namespace BuddyOperation
                             return client.GetCipherIDLog();
                         case ServiceCommands.ConnectionErrors:
                             return client.GetConnectionErrors();
+                        case ServiceCommands.GetConnectionIndex:
+                            return client.GetConnectionIndex();
                         case ServiceCommands.Disconnect:
                             client.CloseConnectionAsync();
                             break;
