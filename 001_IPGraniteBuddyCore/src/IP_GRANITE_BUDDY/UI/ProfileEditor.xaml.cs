@@ -56,7 +56,7 @@ namespace BuddyUI {
 			new_token.Certificate = view_model.SelectedCertificate;
 			new_token.System = IPGSystemCollection.Instance.getSystem(String.Empty);
 			// check for profiles with the same name
-			ObservableCollection<ConnectionToken> all_tokens = IPGSystemCollection.Instance.getConnectionTokens(String.Empty);
+			var all_tokens = IPGSystemCollection.Instance.getConnectionTokens(String.Empty);
 			foreach (ConnectionToken ct in all_tokens)	// assuming there will only be 1 system block
 			{
 				if (!ct.Equals(new_token) && ct.ToString().Equals(new_token.ToString()))

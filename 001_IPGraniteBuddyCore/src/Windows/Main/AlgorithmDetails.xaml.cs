@@ -43,7 +43,7 @@ namespace BuddyUI {
         CustomAlgorithms.Clear();
         foreach (BuddyCertificate certificate in CertificateCollection.Instance)
         {
-          List<Algorithm> custom_algorithm_collection = certificate.getAlgorithmStore();
+          AlgorithmCollection custom_algorithm_collection = certificate.getAlgorithmStore();
           foreach (Algorithm algorithm in custom_algorithm_collection)
             CustomAlgorithms.Add(algorithm);
         }

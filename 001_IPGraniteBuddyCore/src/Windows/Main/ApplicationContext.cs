@@ -336,7 +336,7 @@ namespace BuddyUI
     {
       try
       {
-        current_connection_time = connection_start_time - DateTime.Now;
+        current_connection_time = DateTime.Now - connection_start_time;
         ConnectionTimerEvent?.Invoke(this, new ApplicationContextEventArgs { new_value = current_connection_time });
       }
       catch
