@@ -186,8 +186,17 @@ namespace BuddyOperation
             /// </summary>
             public static readonly int WM_POPUPBUDDY = RegisterWindowMessage("WM_POPUPBUDDY");
 
+            /// <summary>
+            /// The window handle that sends a message to every top-level window.
+            /// </summary>
+            public static readonly IntPtr HWND_BROADCAST = new IntPtr(0xffff);
+
             [DllImport("user32.dll", CharSet = CharSet.Unicode)]
             private static extern int RegisterWindowMessage(string message);
+
+            [DllImport("user32.dll")]
+            [return: MarshalAs(UnmanagedType.Bool)]
+            public static extern bool PostMessage(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam);
         }
         #endregion
     }
