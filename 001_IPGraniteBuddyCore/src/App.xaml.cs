@@ -141,7 +141,7 @@ namespace BuddyUI
         }
 
         /// <summary>
-        /// Connects with the token through the main window, unless its certificate is missing.
+        /// Connects with the token through the main window, brought up first, unless its certificate is missing.
         /// </summary>
         private void connectFromTray(ConnectionToken token)
         {
@@ -151,6 +151,7 @@ namespace BuddyUI
                 return;
             }
 
+            ApplicationContext.Instance.MainWindowPopup(true); // the password dialog is owned by the main window
             ApplicationContext.Instance.ConnectFromTray(token);
         }
 
