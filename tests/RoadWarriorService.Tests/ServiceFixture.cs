@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
@@ -22,6 +23,9 @@ namespace RoadWarriorService.Tests
     public static readonly string Root = findRoot();
     public static readonly string ServiceDir = Path.Combine(Root, "002_RoadWarriorService", "bin",
       AppDomain.CurrentDomain.BaseDirectory.Contains("/Release/") ? "Release" : "Debug", "net48");
+
+    // The test assemblies run at once: each takes its turn with the one service by holding this port
+    private readonly TcpListener Turn = takeTurn();
 
     public ServiceFixture()
     {
@@ -49,6 +53,7 @@ namespace RoadWarriorService.Tests
       Process service = Process.GetProcessById(int.Parse(File.ReadAllText(LockFile).Trim()));
       Process.Start("kill", service.Id.ToString()).WaitForExit();
       service.WaitForExit(20000);
+      Turn.Stop();
     }
 
     /// <summary>
@@ -59,6 +64,23 @@ namespace RoadWarriorService.Tests
       NetTcpBinding binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = 1048576 };
       binding.ReaderQuotas.MaxStringContentLength = 1048576;
       return new DuplexChannelFactory<IRoadWarriorService>(new InstanceContext(callback), binding, Address).CreateChannel();
+    }
+
+    private static TcpListener takeTurn()
+    {
+      for (;;)
+      {
+        try
+        {
+          TcpListener turn = new TcpListener(IPAddress.Loopback, 11197);
+          turn.Start();
+          return turn;
+        }
+        catch (SocketException)
+        {
+          Thread.Sleep(500);
+        }
+      }
     }
 
     private static bool isListening()
