@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BuddyUI;
 using BuddyUI.RoadWarriorService;
 using Xunit;
@@ -36,7 +37,7 @@ namespace IPGraniteBuddy.Tests
 
                 handler.NewStatus(null, MessageTypes.S_DISCONNECTED);
 
-                Assert.Equal(new[] { ApplicationContext.ConnectStates.BusyConnecting, ApplicationContext.ConnectStates.Connected, ApplicationContext.ConnectStates.Disconnected }, states);
+                Assert.Equal(new[] { ApplicationContext.ConnectStates.BusyConnecting, ApplicationContext.ConnectStates.Connected, ApplicationContext.ConnectStates.Disconnected }, states.ToArray());
                 Assert.Equal(new[] { BuddyUI.Properties.Resources.srvConnStatusCONNECTING, BuddyUI.Properties.Resources.srvConnStatusAUTH,
                                      BuddyUI.Properties.Resources.srvConnStatusCONNECTED, BuddyUI.Properties.Resources.srvConnStatusDISCONNECTED }, statuses);
                 Assert.Equal(-1, context.ConnectionIndex);
