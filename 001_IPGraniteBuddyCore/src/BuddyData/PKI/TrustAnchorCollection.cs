@@ -165,6 +165,7 @@ namespace BuddyData.PKI
             }
             PkixBuilderParameters parameters = new PkixBuilderParameters(anchors, new X509CertStoreSelector { Certificate = cert });
             parameters.IsRevocationEnabled = false;
+            parameters.AddCertPathChecker(new ExtendedKeyUsageChecker());
             parameters.AddStore(X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(others.Concat(new[] { cert }).ToList())));
             PkixCertPathBuilderResult result = new PkixCertPathBuilder().Build(parameters);
             return result.CertPath.Certificates.Cast<X509Certificate>().Skip(1).ToList();
@@ -194,6 +195,31 @@ namespace BuddyData.PKI
             }
             cert.Issuer = parent;
             parent.Children.Add(cert);
+        }
+
+        /// <summary>
+        /// Lets a critical extended key usage pass path validation: CertificateOperations.checkAttributes checks it.
+        /// </summary>
+        private sealed class ExtendedKeyUsageChecker : PkixCertPathChecker
+        {
+            public override void Init(bool forward)
+            {
+            }
+
+            public override bool IsForwardCheckingSupported()
+            {
+                return true;
+            }
+
+            public override ISet GetSupportedExtensions()
+            {
+                return null;
+            }
+
+            public override void Check(X509Certificate cert, ISet unresolvedCritExts)
+            {
+                unresolvedCritExts.Remove(Org.BouncyCastle.Asn1.X509.X509Extensions.ExtendedKeyUsage.Id);
+            }
         }
 
         private static bool isIssuer(X509Certificate issuer, X509Certificate cert)
