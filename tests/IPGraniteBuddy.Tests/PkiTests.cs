@@ -178,5 +178,28 @@ namespace IPGraniteBuddy.Tests
             Assert.DoesNotContain(old_cert, new_cert.Issuer.Children);
             unlockedKey(new_cert, "renewal");
         }
+
+        [Fact]
+        public void LegacyCertificateIsMigratedThenChainedToItsRootCa()
+        {
+            TestCA root = new TestCA("Legacy Root");
+            TestCA intermediate = new TestCA("Legacy Issuing CA", root);
+            AsymmetricCipherKeyPair keys = TestCA.EcKeys();
+            File.Copy(TestCA.WritePfx("legacy.pfx", keys.Private, "legacy", intermediate.Issue(keys.Public, "CN=Old Laptop"), intermediate.Cert, root.Cert),
+                UtilityFunctions.GetOldCertificatePath(), true);
+
+            CertificateCollection.Instance.importOldCert("legacy");
+            Assert.False(File.Exists(UtilityFunctions.GetOldCertificatePath()));
+            BuddyCertificate cert = CertificateCollection.Instance.Single(c => c.DisplayName == "Old Laptop");
+            Assert.True(cert.Migrated);
+            Assert.Equal(CertificateOperations.CertificateStatuses.PartiallyMigrated, cert.Status);
+
+            Assert.Throws<CryptographicException>(() => CertificateCollection.Instance.completeCertificateMigration(cert, "wrong", out bool success));
+            Assert.True(CertificateCollection.Instance.completeCertificateMigration(cert, "legacy", out bool chained));
+            Assert.True(chained);
+            Assert.Equal(CertificateOperations.CertificateStatuses.OK, cert.Status);
+            Assert.Contains(cert.getTopOfChain(), TrustAnchorCollection.Instance);
+            Assert.Equal(root.Cert.SubjectDN.ToString(), cert.getTopOfChain().SubjectInfo);
+        }
     }
 }
