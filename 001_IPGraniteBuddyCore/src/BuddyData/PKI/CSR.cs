@@ -112,7 +112,7 @@ namespace BuddyData.PKI
         }
 
         /// <summary>
-        /// The subject as a distinguished name, e.g. "CN=…,O=…,C=…".
+        /// The subject as a distinguished name, e.g. "CN=...,O=...,C=...".
         /// </summary>
         /// <returns></returns>
         public string getDNString()

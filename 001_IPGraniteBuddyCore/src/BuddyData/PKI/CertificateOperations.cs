@@ -110,7 +110,7 @@ namespace BuddyData.PKI
         }
 
         /// <summary>
-        /// Short name of a subject attribute ("CN", "O", …; "dnQualifier" where BouncyCastle writes "DN").
+        /// Short name of a subject attribute ("CN", "O", ...; "dnQualifier" where BouncyCastle writes "DN").
         /// </summary>
         /// <param name="oid"></param>
         /// <returns></returns>

@@ -8,7 +8,7 @@ using Org.BouncyCastle.Asn1;
 namespace BuddyData.PKI
 {
     /// <summary>
-    /// One attribute of a certificate subject (CN, O, …) as the CSR editor shows and validates it.
+    /// One attribute of a certificate subject (CN, O, ...) as the CSR editor shows and validates it.
     /// </summary>
     public class SubjectNameField : BuddyPropertyChangedEvent, INotifyPropertyChanged
     {
@@ -21,7 +21,7 @@ namespace BuddyData.PKI
         /// <summary>
         /// Creates a field.
         /// </summary>
-        /// <param name="name">short name as DecomposeDN names it ("CN", "dnQualifier", …)</param>
+        /// <param name="name">short name as DecomposeDN names it ("CN", "dnQualifier", ...)</param>
         /// <param name="oid"></param>
         /// <param name="label"></param>
         /// <param name="type">"string", "shortstring", "email" or "country"</param>
