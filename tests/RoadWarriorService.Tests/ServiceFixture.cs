@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
@@ -29,6 +30,7 @@ namespace RoadWarriorService.Tests
 
     public ServiceFixture()
     {
+      for (DateTime deadline = DateTime.Now.AddSeconds(90); portsInUse() && DateTime.Now < deadline; Thread.Sleep(500)) { }
       File.Delete(LockFile);
       Process.Start(new ProcessStartInfo("mono-service", "-l:" + LockFile + " -d:" + ServiceDir + " RoadWarriorService.exe")
       {
@@ -83,17 +85,22 @@ namespace RoadWarriorService.Tests
       }
     }
 
+    // The system's socket table tells, without connecting: a connection that sends nothing can leave Mono's
+    // listener stuck, and a port that the last service's connections still hold (TIME_WAIT) cannot be listened on.
     private static bool isListening()
     {
-      try
-      {
-        using (new TcpClient("127.0.0.1", 11196))
-          return true;
-      }
-      catch (SocketException)
-      {
-        return false;
-      }
+      return sockets().Any(socket => socket[1] == "0100007F:2BBC" && socket[3] == "0A");
+    }
+
+    private static bool portsInUse()
+    {
+      return sockets().Any(socket => socket[1] == "0100007F:2BBB" || socket[1] == "0100007F:2BBC");
+    }
+
+    // Each socket's fields: number, local address, remote address, state, ...
+    private static string[][] sockets()
+    {
+      return File.ReadAllLines("/proc/net/tcp").Skip(1).Select(line => line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).ToArray();
     }
 
     private static string findRoot()

@@ -97,6 +97,7 @@ namespace IPGService
         }
 
         TcpClient client = Listener.AcceptTcpClient();
+        client.LingerState = new LingerOption(true, 0);   // closed at once, so that a restarted service can listen again
         lock (ClientLock)
         {
           Client = client;
