@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
 using RoadWarriorServiceWCF;
 using Xunit;
 
@@ -43,7 +44,7 @@ namespace RoadWarriorService.Tests
         }
       }).WaitForExit();
 
-      for (DateTime deadline = DateTime.Now.AddSeconds(30); !isListening(); Thread.Sleep(200))
+      for (DateTime deadline = DateTime.Now.AddSeconds(30); !answers(); Thread.Sleep(200))
       {
         if (DateTime.Now > deadline)
           throw new TimeoutException("The service did not start");
@@ -85,13 +86,25 @@ namespace RoadWarriorService.Tests
       }
     }
 
-    // The system's socket table tells, without connecting: a connection that sends nothing can leave Mono's
-    // listener stuck, and a port that the last service's connections still hold (TIME_WAIT) cannot be listened on.
-    private static bool isListening()
+    // Mono's listener can lose a connection that comes while it starts: the service is ready once it answers a call
+    private static bool answers()
     {
-      return sockets().Any(socket => socket[1] == "0100007F:2BBC" && socket[3] == "0A");
+      IRoadWarriorService probe = Connect(new CallbackRecorder());
+      try
+      {
+        return Task.Run(() => probe.GetConnectingOrConnected()).Wait(3000);
+      }
+      catch (AggregateException)
+      {
+        return false;
+      }
+      finally
+      {
+        ((ICommunicationObject)probe).Abort();
+      }
     }
 
+    // A port that the last service's connections still hold (TIME_WAIT) cannot be listened on
     private static bool portsInUse()
     {
       return sockets().Any(socket => socket[1] == "0100007F:2BBB" || socket[1] == "0100007F:2BBC");
