@@ -39,8 +39,8 @@ namespace IPGraniteBuddy.Tests
             // so the endpoint of the client's app.config is read here and handed to the client's constructor.
             ChannelEndpointElement endpoint = ((ClientSection)ConfigurationManager.GetSection("system.serviceModel/client")).Endpoints
                 .Cast<ChannelEndpointElement>().Single(e => e.Contract == "RoadWarriorService.IRoadWarriorService");
-            Client = new RoadWarriorServiceClient(new InstanceContext(new ServiceCallbackHandler()),
-                                                  new NetTcpBinding(endpoint.BindingConfiguration), new EndpointAddress(endpoint.Address));
+            Client = ServiceFixture.Opened(() => new RoadWarriorServiceClient(new InstanceContext(new ServiceCallbackHandler()),
+                                                  new NetTcpBinding(endpoint.BindingConfiguration), new EndpointAddress(endpoint.Address)));
             Client.ConnectionHuntCompleted += serviceCommsCallback<ConnectionHuntCompletedEventArgs>("ConnectionHuntCallback");
             Client.CloseConnectionCompleted += serviceCommsCallback<CloseConnectionCompletedEventArgs>("CloseConnectionCallback");
             Assert.True(Client.RegisterForCallbacks());

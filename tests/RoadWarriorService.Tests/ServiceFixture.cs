@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
-using System.Threading.Tasks;
 using RoadWarriorServiceWCF;
 using Xunit;
 
@@ -66,7 +65,37 @@ namespace RoadWarriorService.Tests
     {
       NetTcpBinding binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = 1048576 };
       binding.ReaderQuotas.MaxStringContentLength = 1048576;
-      return new DuplexChannelFactory<IRoadWarriorService>(new InstanceContext(callback), binding, Address).CreateChannel();
+      DuplexChannelFactory<IRoadWarriorService> factory = new DuplexChannelFactory<IRoadWarriorService>(new InstanceContext(callback), binding, Address);
+      return Opened(() => factory.CreateChannel());
+    }
+
+    /// <summary>
+    /// Creates and opens a channel, again when it does not open: Mono's listener can leave an accepted connection
+    /// unread (its accept queue is not thread-safe), and Mono's open then waits without its timeout.
+    /// </summary>
+    public static T Opened<T>(Func<T> create) where T : class
+    {
+      for (int attempt = 1; ; ++attempt)
+      {
+        T channel = null;
+        Exception error = null;
+        Thread open = new Thread(() =>
+        {
+          try { ((ICommunicationObject)(channel = create())).Open(); }
+          catch (Exception e) { error = e; }
+        }) { IsBackground = true };
+        open.Start();
+        if (open.Join(10000))
+        {
+          if (error == null)
+            return channel;
+          if (attempt == 3 || !(error is SocketException || error is CommunicationException))
+            throw error;
+          Thread.Sleep(500);
+        }
+        else if (attempt == 3)
+          throw new TimeoutException("The service did not take the connection");
+      }
     }
 
     private static TcpListener takeTurn()
@@ -86,21 +115,18 @@ namespace RoadWarriorService.Tests
       }
     }
 
-    // Mono's listener can lose a connection that comes while it starts: the service is ready once it answers a call
     private static bool answers()
     {
-      IRoadWarriorService probe = Connect(new CallbackRecorder());
       try
       {
-        return Task.Run(() => probe.GetConnectingOrConnected()).Wait(3000);
+        IRoadWarriorService probe = Connect(new CallbackRecorder());
+        probe.GetConnectingOrConnected();
+        ((ICommunicationObject)probe).Abort();
+        return true;
       }
-      catch (AggregateException)
+      catch (Exception e) when (e is SocketException || e is CommunicationException)
       {
         return false;
-      }
-      finally
-      {
-        ((ICommunicationObject)probe).Abort();
       }
     }
 

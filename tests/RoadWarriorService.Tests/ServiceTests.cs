@@ -84,8 +84,9 @@ namespace RoadWarriorService.Tests
         Assert.True(Service.RegisterForCallbacks());
 
         Service.ConnectionHunt(Hunt.Token(ec: false, matchingKey: false), new List<ConnectionInfo> { Hunt.Tcp(gateway.Port) }, Hunt.Algorithms());
-        Recorder.WaitFor(r => r.Statuses.Contains(MessageTypes.S_DISCONNECTED) && !Service.GetConnectingOrConnected());
+        Recorder.WaitFor(r => r.Statuses.Contains(MessageTypes.S_DISCONNECTED));
 
+        Assert.False(Service.GetConnectingOrConnected());
         Assert.DoesNotContain(MessageTypes.S_CONNECTED, Recorder.Statuses);
         Assert.Contains(ConnectionErrorTypes.TLS_UNKNOWN, Service.GetConnectionErrors());
       }
