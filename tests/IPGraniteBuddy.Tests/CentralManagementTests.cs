@@ -1,9 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
 using BuddyData;
+using BuddyData.Algorithms;
 using BuddyData.PKI;
 using BuddyOperation;
 using BuddyUI;
@@ -61,7 +64,8 @@ namespace IPGraniteBuddy.Tests
                     CentralManagement.CentralManagementCompleteEvent -= onComplete;
                 }
 
-                // The system, its managed profile and its algorithm (both cipher modes, the binary extracted for the system)
+                // The system, its managed profile, which replaces the unlisted local one, and its algorithm (both cipher modes, the binary extracted for the system)
+                Assert.Equal(new[] { "p-remote" }, token.Certificate.ProfileIDs);
                 ConnectionToken managed = IPGSystemCollection.Instance.getConnectionToken("sys-central", token.Certificate.CertID, "p-remote");
                 Assert.True(managed.isComplete());
                 Assert.True(managed.Profile.RemoteProfile);
@@ -79,6 +83,41 @@ namespace IPGraniteBuddy.Tests
                     Assert.Equal(BitConverter.ToString(sha.ComputeHash(installer)).Replace("-", ""), BuddySettings.Instance.DownloadSHA256, StringComparer.OrdinalIgnoreCase);
                 BuddySettings.Instance.ClearUpdateInfo();
             }
+        }
+
+        [Fact]
+        public void NoManagementServerEndsCancelledAndLogged()
+        {
+            ConnectionToken token = localToken();
+            TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            ApplicationContext.Instance.ManagementIP = "127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+
+            CentralManagement.CentralManagementCompleteEventArgs result = null;
+            ManualResetEvent completed = new ManualResetEvent(false);
+            EventHandler<CentralManagement.CentralManagementCompleteEventArgs> onComplete = (s, e) => { result = e; completed.Set(); };
+            CentralManagement.CentralManagementCompleteEvent += onComplete;
+            try
+            {
+                CentralManagement.StartCentralManagement(token);
+                Assert.True(completed.WaitOne(60000));
+            }
+            finally
+            {
+                CentralManagement.CentralManagementCompleteEvent -= onComplete;
+            }
+
+            Assert.Empty(result.algorithms_to_remove);
+            Assert.Equal(new[] { token.Profile.ProfileID }, token.Certificate.ProfileIDs);
+            Assert.Contains(File.ReadAllLines(UtilityFunctions.GetAppLogPath()), line => line.EndsWith(BuddyUI.Properties.Resources.logManageConnectFailed));
+        }
+
+        [Fact]
+        public void FileThatIsNotAPackageIsAnUnknownAlgorithm()
+        {
+            string path = TestCA.WriteFile(Guid.NewGuid() + ".ndp", "not a package");
+            Assert.Throws<AlgorithmCollection.UnknownAlgorithmException>(() => AlgorithmCollection.DecryptAlgorithm(path, null, out Stream tar, out string metadata));
         }
     }
 }
