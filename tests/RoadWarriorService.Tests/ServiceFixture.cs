@@ -130,16 +130,12 @@ namespace RoadWarriorService.Tests
       }
     }
 
-    // A port that the last service's connections still hold (TIME_WAIT) cannot be listened on
+    // A port that the last service's connections still hold (TIME_WAIT) cannot be listened on; a socket's second field is its local address
     private static bool portsInUse()
     {
-      return sockets().Any(socket => socket[1] == "0100007F:2BBB" || socket[1] == "0100007F:2BBC");
-    }
-
-    // Each socket's fields: number, local address, remote address, state, ...
-    private static string[][] sockets()
-    {
-      return File.ReadAllLines("/proc/net/tcp").Skip(1).Select(line => line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).ToArray();
+      return File.ReadAllLines("/proc/net/tcp").Skip(1)
+        .Select(line => line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1])
+        .Any(local => local == "0100007F:2BBB" || local == "0100007F:2BBC");
     }
 
     private static string findRoot()
