@@ -35,11 +35,17 @@ namespace IPGraniteBuddy.Tests
                 Assert.Equal(1, context.ConnectionIndex);
                 Assert.Equal(Tuple.Create(100UL, 200UL, 2), counts);
 
+                // A progress status that comes late is not shown over "Connected"; a reconnect is
+                handler.NewStatus(null, MessageTypes.S_ASSIGN_IP);
+                Assert.Equal(BuddyUI.Properties.Resources.srvConnStatusCONNECTED, context.ConnectStatus.Status);
+                handler.NewStatus(null, MessageTypes.S_RECONNECTING);
+
                 handler.NewStatus(null, MessageTypes.S_DISCONNECTED);
 
                 Assert.Equal(new[] { ApplicationContext.ConnectStates.BusyConnecting, ApplicationContext.ConnectStates.Connected, ApplicationContext.ConnectStates.Disconnected }, states.ToArray());
                 Assert.Equal(new[] { BuddyUI.Properties.Resources.srvConnStatusCONNECTING, BuddyUI.Properties.Resources.srvConnStatusAUTH,
-                                     BuddyUI.Properties.Resources.srvConnStatusCONNECTED, BuddyUI.Properties.Resources.srvConnStatusDISCONNECTED }, statuses);
+                                     BuddyUI.Properties.Resources.srvConnStatusCONNECTED, BuddyUI.Properties.Resources.srvConnStatusRECONNECTING,
+                                     BuddyUI.Properties.Resources.srvConnStatusDISCONNECTED }, statuses);
                 Assert.Equal(-1, context.ConnectionIndex);
             }
             finally

@@ -1,5 +1,7 @@
 namespace BuddyUI.RoadWarriorService {
     using System;
+    using System.Linq;
+    using System.ServiceModel;
     using System.Threading.Tasks;
     using BuddyData;
     using BuddyData.PKI;
@@ -10,8 +12,15 @@ namespace BuddyUI.RoadWarriorService {
 
     /// <summary>
     ///   Receives the service's notifications and turns them into changes of the ApplicationContext.
+    ///   Reentrant: a handler of a change (MainWindow's Connected branch) calls the service while the callback runs.
     /// </summary>
+    [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Reentrant)]
     public class ServiceCallbackHandler : IRoadWarriorServiceCallback {
+
+        // The statuses of a hunt in progress
+        private static readonly MessageTypes[] progress_statuses = {
+            MessageTypes.S_CONNECTING, MessageTypes.S_TCP_CONNECT, MessageTypes.S_RESOLVE, MessageTypes.S_WAIT,
+            MessageTypes.S_AUTH, MessageTypes.S_GET_CONFIG, MessageTypes.S_ASSIGN_IP, MessageTypes.S_ADD_ROUTES };
 
         public void NewConnection(int index) {
             ApplicationContext.Instance.ConnectionIndex = index;
@@ -27,6 +36,9 @@ namespace BuddyUI.RoadWarriorService {
 
         public void NewStatus(TokenIDs ids, MessageTypes message_type) {
             ApplicationContext context = ApplicationContext.Instance;
+            // The service sends each status on a task of its own: a progress status can come after S_CONNECTED
+            if (context.ConnectState == ApplicationContext.ConnectStates.Connected && progress_statuses.Contains(message_type))
+                return;
             switch (message_type) {
                 case MessageTypes.S_CONNECTING:
                     setStatus(Resources.srvConnStatusCONNECTING, Icons.Busy);
