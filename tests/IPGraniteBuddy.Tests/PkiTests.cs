@@ -162,13 +162,15 @@ namespace IPGraniteBuddy.Tests
         {
             TestCA root = new TestCA("Renewing Root");
             importAnchor(root);
-            BuddyCertificate old_cert = importPfx(root, "CN=Tablet,DN=1a2b", "old");
+            // Issued in another order than the CSR template's, in which the renewal comes back
+            BuddyCertificate old_cert = importPfx(root, "C=NO,O=Granite,CN=Tablet,DN=1a2b", "old");
             CertificateCollection.Instance.add(old_cert);
             Profile profile = new Profile() { Name = "Home" };
             CertificateCollection.Instance.addProfileToCert(old_cert, profile);
 
-            BuddyCertificate new_cert = importPfx(root, "CN=Tablet,DN=1a2b", "renewal");
+            BuddyCertificate new_cert = importPfx(root, "CN=Tablet,O=Granite,C=NO,DN=1a2b", "renewal");
             Assert.False(CertificateCollection.Instance.contains(new_cert, out BuddyCertificate existing));
+            Assert.False(CertificateCollection.Instance.isRenewedCertificate(importPfx(root, "CN=Tablet,O=Granite,C=NO,DN=9z9z", "clone"), out Certificate cloned));
             Assert.True(CertificateCollection.Instance.isRenewedCertificate(new_cert, out Certificate renewed));
             Assert.Same(old_cert, renewed);
             Assert.True(CertificateCollection.Instance.replace(new_cert, old_cert));

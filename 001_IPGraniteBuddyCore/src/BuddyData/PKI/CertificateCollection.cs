@@ -158,7 +158,7 @@ namespace BuddyData.PKI
         {
             lock (sync)
             {
-                renewed = Certificates.FirstOrDefault(c => !c.Equals(cert) && c.X509.SubjectDN.Equivalent(cert.X509.SubjectDN, true));
+                renewed = Certificates.FirstOrDefault(c => !c.Equals(cert) && c.X509.SubjectDN.Equivalent(cert.X509.SubjectDN, false));
             }
             return renewed != null;
         }
