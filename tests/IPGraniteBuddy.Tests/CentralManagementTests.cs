@@ -50,19 +50,23 @@ namespace IPGraniteBuddy.Tests
                 server.Write("software.json", "[{\"ProductID\":\"76297F2E-7731-3605-9959-98B8BC205903\",\"Buddy\":{\"Version\":\"99.0.0\"},\"Filename\":\"Buddy.msi\"}]");
                 server.Write("software/Buddy.msi", installer);
 
-                ManualResetEvent completed = new ManualResetEvent(false);
-                EventHandler<CentralManagement.CentralManagementCompleteEventArgs> onComplete = (s, e) => completed.Set();
-                CentralManagement.CentralManagementCompleteEvent += onComplete;
                 ApplicationContext.Instance.ManagementIP = server.Address;
-                try
+                void run(ConnectionToken connected)
                 {
-                    CentralManagement.StartCentralManagement(token);
-                    Assert.True(completed.WaitOne(60000));
+                    ManualResetEvent completed = new ManualResetEvent(false);
+                    EventHandler<CentralManagement.CentralManagementCompleteEventArgs> onComplete = (s, e) => completed.Set();
+                    CentralManagement.CentralManagementCompleteEvent += onComplete;
+                    try
+                    {
+                        CentralManagement.StartCentralManagement(connected);
+                        Assert.True(completed.WaitOne(60000));
+                    }
+                    finally
+                    {
+                        CentralManagement.CentralManagementCompleteEvent -= onComplete;
+                    }
                 }
-                finally
-                {
-                    CentralManagement.CentralManagementCompleteEvent -= onComplete;
-                }
+                run(token);
 
                 // The system, its managed profile, which replaces the unlisted local one, and its algorithm (both cipher modes, the binary extracted for the system)
                 Assert.Equal(new[] { "p-remote" }, token.Certificate.ProfileIDs);
@@ -81,6 +85,14 @@ namespace IPGraniteBuddy.Tests
                 Assert.EndsWith("/Buddy.msi", BuddySettings.Instance.DownloadURLs.Single().Item1.ToString());
                 using (SHA256 sha = SHA256.Create())
                     Assert.Equal(BitConverter.ToString(sha.ComputeHash(installer)).Replace("-", ""), BuddySettings.Instance.DownloadSHA256, StringComparer.OrdinalIgnoreCase);
+                BuddySettings.Instance.ClearUpdateInfo();
+
+                // A later connection: a package added since is attached to the known system; the unchanged profile is kept as it is
+                server.Write("algorithms/alg-2.ndp", ManagementServer.AlgorithmPackage(
+                    "<CustomAlgorithm UUID='alg-2' Name='BASALT' Slot='2' KeyLength='256' BinFileName='basalt.NDE' DSVersion='3.0.0'/>", "basalt.NDE", binary));
+                run(managed);
+                Assert.Contains("alg-2", IPGSystemCollection.Instance.getAlgorithmsInSystem("sys-central"));
+                Assert.Same(managed.Profile, token.Certificate.Profiles.getProfile("p-remote"));
                 BuddySettings.Instance.ClearUpdateInfo();
             }
         }

@@ -70,6 +70,7 @@ namespace IPGraniteBuddy.Tests
 
             Profile clone = new Profile(profile);
             Assert.NotEqual(profile, clone);
+            Assert.Equal(profile.getOrderedConnections().Select(conn => conn.GatewayAddress), clone.getOrderedConnections().Select(conn => conn.GatewayAddress));
             Assert.NotEqual(new Profile().ProfileID, new Profile().ProfileID);
         }
 

@@ -212,7 +212,7 @@ namespace BuddyData
             if (p != null)
             {
                 /* Last update comparison */
-                if (DateTime.Compare(p.LastUpdateUTC, profile_id_pair.Value) > 0)
+                if (DateTime.Compare(p.LastUpdateUTC, profile_id_pair.Value) >= 0)
                 {
                     return false;
                 }

@@ -503,7 +503,11 @@ namespace BuddyOperation
                     // Only support 3.0 algorithms at this time.
                     if (algorithm.Item1 != null && algorithm.Item1.DSVersion.CompareTo("3.0.0") >= 0)
                     {
-                        dirty = algorithm_store.addManagedAlgorithm(algorithm.Item1, Path.Combine(algorithm.Item2, algorithm.Item1.BinFileName), system_to_update.ID, cert_to_update.CertID) || dirty;
+                        if (algorithm_store.addManagedAlgorithm(algorithm.Item1, Path.Combine(algorithm.Item2, algorithm.Item1.BinFileName), system_to_update.ID, cert_to_update.CertID))
+                        {
+                            IPGSystemCollection.Instance.addAlgorithmToSystem(system_to_update.ID, algorithm.Item1.UUID);
+                            dirty = true;
+                        }
                     }
                 }
                 if (dirty)
