@@ -25,6 +25,7 @@ namespace IPGraniteBuddy.Tests
         internal static void Init()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);    // the user settings (Mono keeps them in LocalApplicationData)
         }
     }
 }
