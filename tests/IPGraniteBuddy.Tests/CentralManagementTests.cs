@@ -34,6 +34,25 @@ namespace IPGraniteBuddy.Tests
             return IPGSystemCollection.Instance.getConnectionToken(string.Empty, cert.CertID, profile.ProfileID);
         }
 
+        /// <summary>Runs central management for the connected token and waits for its end.</summary>
+        private static CentralManagement.CentralManagementCompleteEventArgs runCentralManagement(ConnectionToken token)
+        {
+            CentralManagement.CentralManagementCompleteEventArgs result = null;
+            ManualResetEvent completed = new ManualResetEvent(false);
+            EventHandler<CentralManagement.CentralManagementCompleteEventArgs> onComplete = (s, e) => { result = e; completed.Set(); };
+            CentralManagement.CentralManagementCompleteEvent += onComplete;
+            try
+            {
+                CentralManagement.StartCentralManagement(token);
+                Assert.True(completed.WaitOne(60000));
+            }
+            finally
+            {
+                CentralManagement.CentralManagementCompleteEvent -= onComplete;
+            }
+            return result;
+        }
+
         [Fact]
         public void ManagedSystemProfileAlgorithmAndUpdateArriveAfterAConnection()
         {
@@ -51,22 +70,7 @@ namespace IPGraniteBuddy.Tests
                 server.Write("software/Buddy.msi", installer);
 
                 ApplicationContext.Instance.ManagementIP = server.Address;
-                void run(ConnectionToken connected)
-                {
-                    ManualResetEvent completed = new ManualResetEvent(false);
-                    EventHandler<CentralManagement.CentralManagementCompleteEventArgs> onComplete = (s, e) => completed.Set();
-                    CentralManagement.CentralManagementCompleteEvent += onComplete;
-                    try
-                    {
-                        CentralManagement.StartCentralManagement(connected);
-                        Assert.True(completed.WaitOne(60000));
-                    }
-                    finally
-                    {
-                        CentralManagement.CentralManagementCompleteEvent -= onComplete;
-                    }
-                }
-                run(token);
+                runCentralManagement(token);
 
                 // The system, its managed profile, which replaces the unlisted local one, and its algorithm (both cipher modes, the binary extracted for the system)
                 Assert.Equal(new[] { "p-remote" }, token.Certificate.ProfileIDs);
@@ -90,7 +94,7 @@ namespace IPGraniteBuddy.Tests
                 // A later connection: a package added since is attached to the known system; the unchanged profile is kept as it is
                 server.Write("algorithms/alg-2.ndp", ManagementServer.AlgorithmPackage(
                     "<CustomAlgorithm UUID='alg-2' Name='BASALT' Slot='2' KeyLength='256' BinFileName='basalt.NDE' DSVersion='3.0.0'/>", "basalt.NDE", binary));
-                run(managed);
+                runCentralManagement(managed);
                 Assert.Contains("alg-2", IPGSystemCollection.Instance.getAlgorithmsInSystem("sys-central"));
                 Assert.Same(managed.Profile, token.Certificate.Profiles.getProfile("p-remote"));
                 BuddySettings.Instance.ClearUpdateInfo();
@@ -106,19 +110,7 @@ namespace IPGraniteBuddy.Tests
             ApplicationContext.Instance.ManagementIP = "127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port;
             closed.Stop();
 
-            CentralManagement.CentralManagementCompleteEventArgs result = null;
-            ManualResetEvent completed = new ManualResetEvent(false);
-            EventHandler<CentralManagement.CentralManagementCompleteEventArgs> onComplete = (s, e) => { result = e; completed.Set(); };
-            CentralManagement.CentralManagementCompleteEvent += onComplete;
-            try
-            {
-                CentralManagement.StartCentralManagement(token);
-                Assert.True(completed.WaitOne(60000));
-            }
-            finally
-            {
-                CentralManagement.CentralManagementCompleteEvent -= onComplete;
-            }
+            CentralManagement.CentralManagementCompleteEventArgs result = runCentralManagement(token);
 
             Assert.Empty(result.algorithms_to_remove);
             Assert.Equal(new[] { token.Profile.ProfileID }, token.Certificate.ProfileIDs);
