@@ -166,7 +166,8 @@ namespace RoadWarriorTunnel
       using (link)
       {
         state("AUTH");
-        byte[] data = DigestInfoPrefix.Concat(randomBytes(32)).ToArray();
+        byte[] digest = randomBytes(32);   // an RSA key signs it as a DigestInfo, an EC key signs the digest itself
+        byte[] data = certificate.GetPublicKey() is RsaKeyParameters ? DigestInfoPrefix.Concat(digest).ToArray() : digest;
         send(">PK_SIGN:" + Convert.ToBase64String(data));
         string signature;
         if (!Signatures.TryTake(out signature, 60000))
@@ -215,7 +216,7 @@ namespace RoadWarriorTunnel
           return valid ? rsa.Modulus.BitLength : 0;
         }
 
-        ISigner ecdsa = SignerUtilities.GetSigner("SHA1withECDSA");
+        ISigner ecdsa = SignerUtilities.GetSigner("NONEwithECDSA");
         ecdsa.Init(false, key);
         ecdsa.BlockUpdate(data, 0, data.Length);
         return ecdsa.VerifySignature(signed) ? ((ECPublicKeyParameters)key).Parameters.Curve.FieldSize : 0;

@@ -31,6 +31,10 @@ namespace RoadWarriorService.Tests
     {
       Assert.False(Service.GetConnectingOrConnected());
       Assert.Equal(-1, Service.GetConnectionIndex());
+
+      // A hunt without a connection list has nothing to try
+      Assert.Equal(0, Service.ConnectionHunt(Hunt.Token(ec: false), null, Hunt.Algorithms()));
+      Assert.False(Service.GetConnectingOrConnected());
     }
 
     [Fact]

@@ -233,7 +233,7 @@ namespace RoadWarriorServiceWCF
         else if (token.KeyPEM.Contains("EC") || keys.Private is ECKeyParameters)
         {
           ECKeyParameters ecKeyParameters = (ECKeyParameters)keys.Private;
-          ISigner signer = SignerUtilities.GetSigner("SHA1withECDSA");
+          ISigner signer = SignerUtilities.GetSigner("NONEwithECDSA");   // the data is the digest already
           signer.Init(true, ecKeyParameters);
           signer.BlockUpdate(dataBytes, 0, dataBytes.Length);
           var returnData = signer.GenerateSignature();

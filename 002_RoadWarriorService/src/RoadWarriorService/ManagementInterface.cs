@@ -60,6 +60,7 @@ namespace IPGService
     private bool Started = false;
     private bool Disconnecting = false;
     private int LogSequence = 0;
+    private Task Raised = Task.FromResult(0);   // the last notification raised
     #endregion
 
     #region Events
@@ -197,14 +198,19 @@ namespace IPGService
       }
     }
 
-    // Handlers may block (a close waits for the tunnel's exit), so each notification is raised on its own task
+    // Notifications are raised off the reading thread in the order the tunnel sent them. Once a close is asked for,
+    // a handler may be waiting for the tunnel's exit, so what follows is raised beside it.
     private void dispatch(TcpClient client, Action raise)
     {
-      Task.Run(() =>
+      Action<Task> run = _ =>
       {
         if (isCurrent(client))
           raise();
-      });
+      };
+      lock (ClientLock)
+      {
+        Raised = Disconnecting ? Task.Run(() => run(null)) : Raised.ContinueWith(run, TaskScheduler.Default);
+      }
     }
 
     private void readNotifications(TcpClient client)

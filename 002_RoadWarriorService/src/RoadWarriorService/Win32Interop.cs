@@ -65,7 +65,10 @@ namespace RoadWarriorServiceWCF
           UseShellExecute = false
         };
 
-        rw_started = Process.Start(startInfo) != null;
+        using (Process process = Process.Start(startInfo))
+        {
+          rw_started = process != null;
+        }
       }
       catch (Exception e)
       {
@@ -95,12 +98,12 @@ namespace RoadWarriorServiceWCF
   {
     #region Methods
     private const string StopEventName = "EventStopRoadWarriorConnection";
-    internal static void StartRWInstance(List<string> config_strings, string management_host_address = "127.0.0.1", int management_port_number = 11195)
+    internal static bool StartRWInstance(List<string> config_strings, string management_host_address = "127.0.0.1", int management_port_number = 11195)
     {
       StopRWInstances();
 
       var rwInstance = new RoadWarriorInstance(config_strings, management_host_address, management_port_number);
-      rwInstance.startRoadWarrior(StopEventName);
+      return rwInstance.startRoadWarrior(StopEventName);
     }
 
     internal static void StopRWInstances()

@@ -180,6 +180,15 @@ namespace RoadWarriorServiceWCF
 
             System.Diagnostics.Debug.WriteLine("Client registration lost for OpenVPN service events");
         }
+
+        // A copy of the registered callbacks to broadcast to, safe from registrations and removals meanwhile
+        private static IRoadWarriorServiceNotification[] getCallbacks()
+        {
+            lock ( Callbacks )
+            {
+                return Callbacks.ToArray();
+            }
+        }
         #endregion Event Callbacks
 
         #region Exposed Service Methods
@@ -253,7 +262,7 @@ namespace RoadWarriorServiceWCF
             Token       = token_info;
             Configuration.WritePublicCerts(Token);
 
-            Connections = connection_infos;
+            Connections = connection_infos ?? new List<ConnectionInfo>();
             Algorithms  = algorithm_infos;
 
             // Kick off the connection hunt
@@ -263,10 +272,10 @@ namespace RoadWarriorServiceWCF
                 List<string> ovpnConfig = Configuration.GenerateOvpnConfig(Token, Connections, Algorithms);
 
                 // Start the OVPN Instance
-                RoadWarriorInstanceWrapper.StartRWInstance(ovpnConfig, "127.0.0.1", 11195);
+                bool started = RoadWarriorInstanceWrapper.StartRWInstance(ovpnConfig, "127.0.0.1", 11195);
 
                 debugInfo("ConnectionHunt (WCF)", "Waiting For OpenVPN Client to Start Connecting");
-                if ( RWManagement.waitForConnectedClient() )    // Need to wait for OpenVPN to start
+                if ( started && RWManagement.waitForConnectedClient() )    // Need to wait for OpenVPN to start
                 {
                     debugInfo("ConnectionHunt (WCF)", "Sending Start Command To OpenVPN");
                     // Begin Connection Hunt
@@ -278,6 +287,7 @@ namespace RoadWarriorServiceWCF
                         // Wait two seconds for OpenVPN to report back the hold message
                         ConnecionWaitHandle.WaitOne(new TimeSpan(0, 0, 2));
                     }
+                    else { closeConnection(true); }
                 }
                 else
                 {
@@ -375,9 +385,8 @@ namespace RoadWarriorServiceWCF
         //   This covers the event the the connection has ended 
         private void sendConnection(int index)
         {
-            for ( int callbackIdx = 0; callbackIdx < Callbacks.Count; ++callbackIdx )
+            foreach ( IRoadWarriorServiceNotification callback in getCallbacks() )
             {
-                IRoadWarriorServiceNotification callback = Callbacks[callbackIdx];
                 Task.Run(() =>
                 {
                     try
@@ -393,9 +402,8 @@ namespace RoadWarriorServiceWCF
         // Update callbacks on throughput values
         private void sendByteCounts(ulong bytes_in, ulong bytes_out)
         {
-            for ( int callbackIdx = 0; callbackIdx < Callbacks.Count; ++callbackIdx )
+            foreach ( IRoadWarriorServiceNotification callback in getCallbacks() )
             {
-                IRoadWarriorServiceNotification callback = Callbacks[callbackIdx];
                 Task.Run(() =>
                 {
                     try
@@ -414,9 +422,8 @@ namespace RoadWarriorServiceWCF
         {
             CurrentStatus = message_type;
 
-            for ( int callbackIdx = 0; callbackIdx < Callbacks.Count; ++callbackIdx )
+            foreach ( IRoadWarriorServiceNotification callback in getCallbacks() )
             {
-                IRoadWarriorServiceNotification callback = Callbacks[callbackIdx];
                 Task.Run(() =>
                 {
                     try
@@ -433,9 +440,8 @@ namespace RoadWarriorServiceWCF
         //   Logging Events
         private void sendConnectionLog(ConnectionLog conn_log)
         {
-            for ( int callbackIdx = 0; callbackIdx < Callbacks.Count; ++callbackIdx )
+            foreach ( IRoadWarriorServiceNotification callback in getCallbacks() )
             {
-                IRoadWarriorServiceNotification callback = Callbacks[callbackIdx];
                 Task.Run(() =>
                 {
                     try
