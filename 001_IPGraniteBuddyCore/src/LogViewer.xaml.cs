@@ -42,11 +42,15 @@ namespace BuddyUI
             }
             if ( System.IO.File.Exists( LogPath ) == false )
             {
+                if ( e != null )
+                    return;     // a change in the folder while the log is gone: nothing to show
                 throw new System.IO.FileNotFoundException();
             }
 
             this.Dispatcher.Invoke( new Action( () =>
             {
+                if ( logView == null )
+                    return;     // the window has closed
                 using ( var fs = new System.IO.FileStream( LogPath, System.IO.FileMode.Open,
                     System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite ) )
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -8,6 +9,8 @@ using BuddyData.Algorithms;
 using BuddyData.Helpers;
 using BuddyOperation;
 using Newtonsoft.Json;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.TeleTrust;
 using Xunit;
 
 namespace IPGraniteBuddy.Tests
@@ -108,6 +111,48 @@ namespace IPGraniteBuddy.Tests
             Assert.Equal("GRANITE-256-GCM", algorithms.getCustomAlgorithmNameFromLogString("Control Channel: TLSv1.2, cipher TLS-ECDHE-RSA-WITH-GRANITE-256-GCM-SHA384, 2048 bit key"));
             Assert.Equal("AES-128-GCM", BuiltInAlgorithmCollection.Instance.getAlgorithmNameFromLogString("Control Channel: TLSv1.2, cipher TLS-ECDHE-RSA-WITH-AES-128-GCM-SHA256, 2048 bit key"));
             Assert.Null(BuiltInAlgorithmCollection.Instance.getAlgorithmNameFromLogString(null));
+
+            // An algorithm that no system holds is removed all the same
+            Assert.True(algorithms.remove(algorithms.getOrderedList().Single(alg => alg.CipherMode == AlgorithmDefinitions.CipherModes.CBC)));
+            Assert.Equal(new[] { "GRANITE-256-GCM" }, algorithms.getOrderedList().Select(alg => alg.ToString()));
+        }
+
+        [Fact]
+        public void BrainpoolCurvesAreNamedAndIdentifiedByTheirSize()
+        {
+            var curves = new Dictionary<AlgorithmDefinitions.ECCurveType, DerObjectIdentifier>
+            {
+                { AlgorithmDefinitions.ECCurveType.bp256r1, TeleTrusTObjectIdentifiers.BrainpoolP256R1 },
+                { AlgorithmDefinitions.ECCurveType.bp384r1, TeleTrusTObjectIdentifiers.BrainpoolP384R1 },
+                { AlgorithmDefinitions.ECCurveType.bp521r1, TeleTrusTObjectIdentifiers.BrainpoolP512R1 },
+            };
+            foreach (var curve in curves)
+            {
+                ECCAlgorithm ecc = new ECCAlgorithm() { Curve = curve.Key };
+                Assert.Equal(curve.Value, ecc.GetOID());
+                Assert.Equal("brainpoolp" + ecc.Length + "r1", TypeDescriptor.GetConverter(curve.Key).ConvertToString(curve.Key));
+            }
+        }
+
+        [Fact]
+        public void UnreadableSystemsFileIsLoggedAndKeptBesideTheNewStore()
+        {
+            string path = UtilityFunctions.GetIPGSystemJSONPath();
+            IPGSystemCollection.Instance.getSystem(string.Empty);   // the store in use has read the file
+            string saved = File.Exists(path) ? File.ReadAllText(path) : null;
+            try
+            {
+                File.WriteAllText(path, "[{\"ID\":");
+                Activator.CreateInstance(typeof(IPGSystemCollection), true);
+
+                Assert.Equal("[{\"ID\":", File.ReadAllText(path + ".bak"));
+                Assert.Contains(File.ReadAllLines(UtilityFunctions.GetAppLogPath()), line => line.Contains("ERR:  IP-Granite system settings error"));
+            }
+            finally
+            {
+                if (saved != null)
+                    File.WriteAllText(path, saved);
+            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -88,6 +89,8 @@ namespace IPGraniteBuddy.Tests
             CertificateCollection.Instance.saveToJSON();
             ConnectionToken token = IPGSystemCollection.Instance.getConnectionToken(string.Empty, cert.CertID, profile.ProfileID);
             Assert.True(token.isComplete());
+            Assert.Single(new HashSet<ConnectionToken> { token, IPGSystemCollection.Instance.getConnectionToken(string.Empty, cert.CertID, profile.ProfileID) });
+            Assert.Equal(new ConnectionToken() { Certificate = cert, Profile = profile }, new ConnectionToken() { Certificate = cert, Profile = profile });
             Assert.Same(cert, token.Certificate);
             Assert.Equal(Path.Combine(UtilityFunctions.GetAlgorithmsPath(), cert.CertID, ""), cert.getAlgorithmCollectionPath(token.System.ID));
             Assert.Throws<ConnectionTokenException>(() => CertificateCollection.Instance.getConnectionToken(cert.CertID, Guid.NewGuid().ToString()));

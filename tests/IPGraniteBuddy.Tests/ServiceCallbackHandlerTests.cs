@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Threading;
+using BuddyData;
 using BuddyUI;
 using BuddyUI.RoadWarriorService;
 using Xunit;
@@ -54,6 +57,30 @@ namespace IPGraniteBuddy.Tests
                 context.ConnectStatusEvent -= onStatus;
                 context.ByteCountsUpdateEvent -= onCounts;
             }
+        }
+
+        [Fact]
+        public void ConnectionLogsOfTwoTokensGoEachToItsOwnFile()
+        {
+            ServiceCallbackHandler handler = new ServiceCallbackHandler();
+            ConnectionToken first = ServiceCommsTests.unlockedToken(new Connection() { GatewayAddress = "10.0.0.1" });
+            ConnectionToken second = ServiceCommsTests.unlockedToken(new Connection() { GatewayAddress = "10.0.0.2" });
+
+            // The first line is recent, so that its writer waits; the second, older, comes meanwhile
+            handler.NewConnectionLog(ids(first), 0, new ConnectionLog() { LogMsgSequence = 1, LogTime = DateTime.Now, LogMsg = "first" });
+            Thread.Sleep(200);
+            handler.NewConnectionLog(ids(second), 0, new ConnectionLog() { LogMsgSequence = 2, LogTime = DateTime.Now.AddMinutes(-1), LogMsg = "second" });
+
+            for (DateTime deadline = DateTime.Now.AddSeconds(10); !File.Exists(first.getLogPath()) || !File.Exists(second.getLogPath()); Thread.Sleep(100))
+                Assert.True(DateTime.Now < deadline, "timed out");
+            Thread.Sleep(500);
+            Assert.EndsWith("10.0.0.1:1194 >  first", Assert.Single(File.ReadAllLines(first.getLogPath())));
+            Assert.EndsWith("10.0.0.2:1194 >  second", Assert.Single(File.ReadAllLines(second.getLogPath())));
+        }
+
+        private static TokenIDs ids(ConnectionToken token)
+        {
+            return new TokenIDs() { SystemID = token.System.ID, CertificateID = token.Certificate.CertID, ProfileID = token.Profile.ProfileID };
         }
     }
 }

@@ -87,7 +87,7 @@ namespace IPGraniteBuddy.Tests
         }
 
         /// <summary>A certificate of a test CA, imported and unlocked, holding a profile with these gateways.</summary>
-        private static ConnectionToken unlockedToken(params Connection[] gateways)
+        internal static ConnectionToken unlockedToken(params Connection[] gateways)
         {
             TestCA ca = new TestCA("Service CA " + Guid.NewGuid());
             Assert.Equal(0, TrustAnchorCollection.Instance.importTrustAnchor(TestCA.WriteFile(Guid.NewGuid() + ".pem", TestCA.Pem(ca.Cert)), out Certificate anchor));
@@ -169,6 +169,10 @@ namespace IPGraniteBuddy.Tests
             // Through ServiceComms, which cannot prepare the service here: the failure is logged once, not again through the service
             Logging.EventLogError("Tests", "Unanswered", "event");
             Assert.Contains(File.ReadAllLines(UtilityFunctions.GetAppLogPath()), line => line.Contains("ERR:"));
+            // ... and a question it cannot ask is answered with nothing
+            Assert.Empty(ServiceComms.GetConnectionErrors());
+            ServiceComms.GetCurrentConnectionIndex();
+            Assert.Equal(-1, ApplicationContext.Instance.ConnectionIndex);
         }
     }
 }

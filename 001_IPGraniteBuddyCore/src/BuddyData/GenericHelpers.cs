@@ -116,7 +116,7 @@ namespace BuddyData.Algorithms
             bp384r1,
 
             [EnumMember(Value = "bp521r1")]
-            [Description("brainpoolp521r1")]
+            [Description("brainpoolp512r1")]
             bp521r1
         }
 

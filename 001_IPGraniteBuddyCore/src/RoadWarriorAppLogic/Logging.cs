@@ -16,7 +16,7 @@ namespace BuddyOperation
         private const string sSource = "IP-Granite Buddy";
         private const string sLog = "Application";
 
-        private static readonly List<Tuple<string, ConnectionLog>> ConnectionLogList = new List<Tuple<string, ConnectionLog>>();
+        private static readonly List<Tuple<string, string, ConnectionLog>> ConnectionLogList = new List<Tuple<string, string, ConnectionLog>>();   // log path, source, entry
         private static bool waiting = false;
 
         public static async void ConnectionLog(TokenIDs ids, int connection, ConnectionLog log)
@@ -42,31 +42,35 @@ namespace BuddyOperation
             source = string.Copy(connections[connection].GatewayAddress + ":" + connections[connection].PortString);
             lock (ConnectionLogList)
             {
-                ConnectionLogList.Add(new Tuple<string, ConnectionLog>(source, log));
+                ConnectionLogList.Add(new Tuple<string, string, ConnectionLog>(path, source, log));
+                if (waiting)
+                    return;
+                waiting = true;
             }
-            if (waiting)
-                return;
 
-            await Task.Run(() => WriteConnectionLog(path));
+            await Task.Run(() => WriteConnectionLog());
         }
 
-        private static void WriteConnectionLog(string path)
+        private static void WriteConnectionLog()
         {
-            waiting = true;
             try
             { 
-                while (ConnectionLogList?.Count > 0)
+                while (ConnectionLogsWaiting())
                 {
-                    if (Math.Abs((DateTime.Now - ConnectionLogList[0].Item2.LogTime).Seconds) > 1.2)
+                    string line = null;
+                    string path = null;
+                    lock (ConnectionLogList)
                     {
-                        string line;
-                        lock (ConnectionLogList)
+                        ConnectionLogList.Sort((x, y) => x.Item3.LogMsgSequence.CompareTo(y.Item3.LogMsgSequence));
+                        if (Math.Abs((DateTime.Now - ConnectionLogList[0].Item3.LogTime).TotalSeconds) > 1.2)
                         {
-                            ConnectionLogList.Sort((x, y) => x.Item2.LogMsgSequence.CompareTo(y.Item2.LogMsgSequence));
-                            line = ConnectionLogList?[0].Item2.LogTime.ToString("yyyy/MM/dd HH:mm:ss (zzz)") + "  " + ConnectionLogList?[0].Item1 + " >  " + ConnectionLogList?[0].Item2.LogMsg;
+                            path = ConnectionLogList[0].Item1;
+                            line = ConnectionLogList[0].Item3.LogTime.ToString("yyyy/MM/dd HH:mm:ss (zzz)") + "  " + ConnectionLogList[0].Item2 + " >  " + ConnectionLogList[0].Item3.LogMsg;
                             ConnectionLogList.RemoveAt(0);
                         }
-
+                    }
+                    if (line != null)
+                    {
                         StreamWriter sw = null;
                         try
                         {
@@ -87,8 +91,24 @@ namespace BuddyOperation
                 }
             }
             catch
-            { }
-            waiting = false;
+            {
+                lock (ConnectionLogList)
+                {
+                    waiting = false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Whether entries wait to be written; when none do, the writer ends under the lock, so that the next entry starts another.
+        /// </summary>
+        private static bool ConnectionLogsWaiting()
+        {
+            lock (ConnectionLogList)
+            {
+                waiting = ConnectionLogList.Count > 0;
+                return waiting;
+            }
         }
 
         public static void ClearConnectionLog(ConnectionToken token)
@@ -152,12 +172,11 @@ namespace BuddyOperation
                     string line = null;
                     using (var sw = new StreamWriter(temppath, false))
                     {
-                        while (!string.IsNullOrEmpty(line = sr.ReadLine()))
+                        while (p < start && (line = sr.ReadLine()) != null)
                         {
-                            if (++p > start)
-                                break;
+                            ++p;
                         }
-                        while (!string.IsNullOrEmpty(line = sr.ReadLine()))
+                        while ((line = sr.ReadLine()) != null)
                         {
                             sw.WriteLine(line);
                         }

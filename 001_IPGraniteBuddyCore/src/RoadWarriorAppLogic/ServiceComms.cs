@@ -65,7 +65,7 @@ namespace BuddyOperation
         public static List<ConnectionError> GetConnectionErrors()
         {
             List<ConnectionError> connErrors = new List<ConnectionError>();
-            foreach (ConnectionErrorTypes error in (List<ConnectionErrorTypes>)ServiceCommsWrapper(ServiceCommands.ConnectionErrors))
+            foreach (ConnectionErrorTypes error in (List<ConnectionErrorTypes>)ServiceCommsWrapper(ServiceCommands.ConnectionErrors) ?? new List<ConnectionErrorTypes>())
             {
                 switch (error)
                 {
@@ -277,7 +277,7 @@ namespace BuddyOperation
         public static void GetCurrentConnectionIndex()
         {
             ServiceCommsWrapper(ServiceCommands.GetConnectionIndex);
-            ApplicationContext.Instance.ConnectionIndex = (int)ServiceCommsWrapper(ServiceCommands.GetConnectionIndex);
+            ApplicationContext.Instance.ConnectionIndex = (int?)ServiceCommsWrapper(ServiceCommands.GetConnectionIndex) ?? -1;
         }
 
         public static void Disconnect()

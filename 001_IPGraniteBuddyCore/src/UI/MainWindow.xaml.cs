@@ -659,9 +659,9 @@ namespace BuddyUI
             {
                 ServiceComms.GetConnectionInfo(view_model.SelectedToken.Certificate.getAlgorithmStore());
                 List<Connection> conns = view_model.SelectedToken.Profile.getOrderedConnections();
-                Logging.AppLogInformation(String.Format("Connected to {0} > Profile: {1}, Assigned IP: {2}", conns[ApplicationContext.Instance.ConnectionIndex].GatewayAddress, view_model.SelectedToken.ToString(), ApplicationContext.Instance.AssignedIP));
                 if (ApplicationContext.Instance.ConnectionIndex >= 0 && ApplicationContext.Instance.ConnectionIndex < conns.Count)
                 {
+                    Logging.AppLogInformation(String.Format("Connected to {0} > Profile: {1}, Assigned IP: {2}", conns[ApplicationContext.Instance.ConnectionIndex].GatewayAddress, view_model.SelectedToken.ToString(), ApplicationContext.Instance.AssignedIP));
                     view_model.ConnectionInfo1 = String.Format("Gateway: {0}", conns[ApplicationContext.Instance.ConnectionIndex].GatewayAddress);
                 }
                 view_model.StatusBarIcon = BuddyStatusIcon.Icons.Ok;

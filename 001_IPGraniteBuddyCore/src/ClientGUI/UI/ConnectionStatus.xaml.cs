@@ -172,12 +172,12 @@ public partial class ConnectionStatus : Window {
                     // only do this for subsequent passes through the connection list
                     // each subsequent pass behave like the first one
                     view_model.Connections[view_model.Connections.Count - 1].ConnectivityStatus = Connection.ConnectivityStatuses.Error;
-                }
 
-                this.Dispatcher.Invoke( ( Action )delegate {
-                    // show the connection errors for the previous attempt
-                    view_model.Connections[view_model.Connections.Count - 1].ConnectionErrors = ServiceComms.GetConnectionErrors();
-                } );
+                    this.Dispatcher.Invoke( ( Action )delegate {
+                        // show the connection errors for the previous attempt
+                        view_model.Connections[view_model.Connections.Count - 1].ConnectionErrors = ServiceComms.GetConnectionErrors();
+                    } );
+                }
 
             }
         }

@@ -330,11 +330,11 @@ namespace BuddyData.Algorithms
         {
             if (alg != null && Algorithms.Contains(alg) && !alg.BuiltIn)
             {
+                Algorithms.Remove(alg);
+
                 foreach (string system in IPGSystemCollection.Instance.getSystemsForAlgorithm(alg.UUID))
                 {
                     string bin_path = Path.Combine(AlgorithmPath, system, alg.BinFileName);
-
-                    Algorithms.Remove(alg);
 
                     try
                     {
@@ -556,7 +556,7 @@ namespace BuddyData.Algorithms
                 }
                 else
                 {
-                    if (Path.GetExtension(bcp_path).Contains("bcp"))
+                    if (Path.GetExtension(bcp_path).ToLowerInvariant().Contains("bcp"))
                         throw new LegacyAlgorithmException();
                     throw new UnknownAlgorithmException();
                 }
@@ -603,7 +603,12 @@ namespace BuddyData.Algorithms
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Logging.EventLogError(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.ToString(),
+                                      System.Reflection.MethodBase.GetCurrentMethod().ToString(),
+                                      ex.Message + "\n" + ex.StackTrace);
+            }
 
             return custom_algs;
         }

@@ -103,8 +103,10 @@ namespace BuddyData.Algorithms
                         return 384;
 
                     case AlgorithmDefinitions.ECCurveType.secp521r1:
-                    case AlgorithmDefinitions.ECCurveType.bp521r1:
                         return 521;
+
+                    case AlgorithmDefinitions.ECCurveType.bp521r1:
+                        return 512;
 
                     default:
                         return 256;
@@ -148,7 +150,7 @@ namespace BuddyData.Algorithms
                 case AlgorithmDefinitions.ECCurveType.bp256r1:
                 case AlgorithmDefinitions.ECCurveType.bp384r1:
                 case AlgorithmDefinitions.ECCurveType.bp521r1:
-                    return TeleTrusTNamedCurves.GetOid(this.Curve.ToString());
+                    return TeleTrusTNamedCurves.GetOid("brainpoolP" + this.Length + "r1");
             }
 
             return null;

@@ -156,7 +156,7 @@ namespace BuddyUI {
 
 		private void profileDoubleClick(object sender, MouseButtonEventArgs e) {
 			if ((MouseButtonState.Pressed == e.LeftButton)
-				&& (!view_model.SelectedToken.Profile.RemoteProfile)) {
+				&& (view_model.SelectedToken?.Profile?.RemoteProfile == false)) {
 				execEditProfile(null, null);
 			}
 		}

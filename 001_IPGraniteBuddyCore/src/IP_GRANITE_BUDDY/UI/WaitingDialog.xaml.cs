@@ -64,7 +64,7 @@ namespace BuddyUI {
 		}
 
 		private void WaitWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
-			if ((Boolean)e.Result) {
+			if (e.Error == null && (Boolean)e.Result) {
 				pbProgress.IsIndeterminate = false;
 				pbProgress.Value = 100;
 			}

@@ -107,6 +107,7 @@ namespace BuddyUI
           if (connect_state == ConnectStates.Connected)
           {
             connection_start_time = DateTime.Now;
+            ConnectionTimer?.Dispose();
             ConnectionTimer = new Timer(connectionTimerTick, null, 50, 1000);
           }
           else if (connect_state == ConnectStates.Disconnected)

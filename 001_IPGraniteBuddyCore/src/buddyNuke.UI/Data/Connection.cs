@@ -158,6 +158,7 @@ namespace BuddyData
             this.GatewayAddress = String.Copy(cloned_conn.GatewayAddress);
             this.Protocol = cloned_conn.Protocol;
             this.Port = cloned_conn.Port;
+            this.Priority = cloned_conn.Priority;
         }
     }
 

@@ -82,7 +82,7 @@ namespace BuddyData
                 }
 
                 var token = (ConnectionToken)obj;
-                return Profile.Equals(token.Profile) && System.Equals(token.System) && Certificate.Equals(token.Certificate);
+                return object.Equals(Profile, token.Profile) && object.Equals(System, token.System) && object.Equals(Certificate, token.Certificate);
             }
             catch
             {
@@ -92,7 +92,7 @@ namespace BuddyData
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Profile?.GetHashCode() ?? 0;   // equal tokens hold equal profiles
         }
 
 

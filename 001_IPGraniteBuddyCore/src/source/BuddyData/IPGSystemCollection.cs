@@ -57,8 +57,14 @@ namespace BuddyData
                     remove(system_id);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Logging.AppLogError("IP-Granite system settings error - the system store is recreated: " + e.Message);
+                //Keep the unreadable file beside the new one
+                if (File.Exists(UtilityFunctions.GetIPGSystemJSONPath()))
+                {
+                    File.Copy(UtilityFunctions.GetIPGSystemJSONPath(), UtilityFunctions.GetIPGSystemJSONPath() + ".bak", true);
+                }
                 //Create empty collecction if it does not exist
                 if(IPGSystems == null)
                 {

@@ -56,7 +56,7 @@ namespace BuddyData
             Description = cloned_profile.Description;
             Devices = cloned_profile.Devices.Select(device => new Device(device.Name)
             {
-                Connections = device.Connections.Select(conn => new Connection(conn) { Priority = conn.Priority }).ToList()
+                Connections = device.Connections.Select(conn => new Connection(conn)).ToList()
             }).ToList();
         }
 

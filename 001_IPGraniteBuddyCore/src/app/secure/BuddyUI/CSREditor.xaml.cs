@@ -102,8 +102,8 @@ namespace BuddyUI
                 {
                     if (!string.IsNullOrEmpty(f.SubjectValue))
                     {
-                        RegionInfo region = new RegionInfo(f.SubjectValue);
-                        if (view_model.Countries.Contains(region))
+                        RegionInfo region = view_model.Countries.FirstOrDefault(country => string.Equals(country.Name, f.SubjectValue, StringComparison.OrdinalIgnoreCase));
+                        if (region != null)
                         {
                             view_model.SelectedCountry = region;
                         }
@@ -359,7 +359,7 @@ namespace BuddyUI
             }
             private static List<RegionInfo> GetCountryNames()
             {
-                return CultureInfo.GetCultures(CultureTypes.SpecificCultures).Select(cult => new RegionInfo(cult.LCID))
+                return CultureInfo.GetCultures(CultureTypes.SpecificCultures).Select(cult => new RegionInfo(cult.Name))
                     .Distinct().OrderBy(q => q.EnglishName).ToList();
             }
             private void loadTemplate(bool withDNQ)

@@ -58,13 +58,14 @@ namespace BuddyOperation
 
         static void RemoteUpdateDoWork(object sender, DoWorkEventArgs e)
         {
+            var worker = (BackgroundWorker)sender;   // a later start replaces RemoteUpdateWorker: this run polls its own
             var connection_info = (ConnectionToken)e.Argument;
             session_token = string.Empty;
             try
             {
                 // try to connect to Management channel
                 CanConnectToManagementChannel();
-                if (RemoteUpdateWorker.CancellationPending)
+                if (worker.CancellationPending)
                 {
                     e.Cancel = true;
                     return;
@@ -72,7 +73,7 @@ namespace BuddyOperation
 
                 // request session token
                 getSessionToken(connection_info.Certificate);
-                if (RemoteUpdateWorker.CancellationPending || string.IsNullOrEmpty(session_token))
+                if (worker.CancellationPending || string.IsNullOrEmpty(session_token))
                 {
                     e.Cancel = true;
                     return;
@@ -81,7 +82,7 @@ namespace BuddyOperation
                 // request system information
                 IPGSystem connected_system;
                 getIPGSystem(connection_info, out connected_system);
-                if (RemoteUpdateWorker.CancellationPending || connected_system == null)
+                if (worker.CancellationPending || connected_system == null)
                 {
                     e.Cancel = true;
                     return;
@@ -91,7 +92,7 @@ namespace BuddyOperation
                 List<Profile> remove_profiles;
                 List<Profile> update_profiles;
                 RemoteUpdateProfiles(connection_info, out update_profiles, out remove_profiles);
-                if (RemoteUpdateWorker.CancellationPending)
+                if (worker.CancellationPending)
                 {
                     e.Cancel = true;
                     return;
@@ -108,7 +109,7 @@ namespace BuddyOperation
                     update_algorithms, 
                     connection_info.Certificate, 
                     connected_system);
-                if (RemoteUpdateWorker.CancellationPending)
+                if (worker.CancellationPending)
                 {
                     e.Cancel = true;
                     return;
@@ -141,7 +142,7 @@ namespace BuddyOperation
                 return;
             }
 
-            if (RemoteUpdateWorker.CancellationPending)
+            if (worker.CancellationPending)
             {
                 e.Cancel = true;
                 return;
@@ -338,6 +339,7 @@ namespace BuddyOperation
                             catch (Exception exception)
                             {
                                 Logging.EventLogError(MethodBase.GetCurrentMethod().DeclaringType.ToString(), MethodBase.GetCurrentMethod().ToString(), exception.Message + "\n" + exception.StackTrace);
+                                continue;   // its binaries are not there to install
                             }
                             finally
                             {
@@ -553,6 +555,7 @@ namespace BuddyOperation
             var osVersion = Environment.OSVersion.Version.ToString().Split('.');
             var win10branch = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
             var ubr = win10branch != null ? win10branch.GetValue("UBR") : null;
+            win10branch?.Dispose();
             if (ubr != null)
             {
                 osVersion[osVersion.Length - 1] = ubr.ToString();
@@ -698,9 +701,15 @@ namespace BuddyOperation
         static string RequestAlgorithm(string algorithm_id, string ip)
         {
             Stream responseStream = null;
-            var requestUri = new Uri(new Uri("http://" + ip), api_prefix + api_version + "/algorithm/" + algorithm_id);
+            var requestUri = new Uri(new Uri("http://" + ip), api_prefix + api_version + "/algorithm/" + HttpUtility.UrlEncode(algorithm_id));
 
-            var file_path = Path.Combine(UtilityFunctions.GetTempPath(), algorithm_id);
+            var file_path = Path.GetFullPath(Path.Combine(UtilityFunctions.GetTempPath(), algorithm_id));
+            if (!file_path.StartsWith(Path.GetFullPath(UtilityFunctions.GetTempPath()) + Path.DirectorySeparatorChar))
+            {
+                // the id names no folder inside the temporary folder
+                Logging.AppLogWarning(Resources.logManageDataError);
+                throw new ApplicationException(Resources.logManageDataError);
+            }
             if (!Directory.Exists(file_path))
             {
                 Directory.CreateDirectory(file_path);
@@ -792,7 +801,9 @@ namespace BuddyOperation
                     }
                 }
                 catch
-                {                  
+                {
+                    Logging.AppLogWarning(Resources.logManageDataError);
+                    throw new ApplicationException(Resources.logManageDataError);
                 }
             }
             return tokenData;
