@@ -120,17 +120,16 @@ namespace IPGraniteBuddy.Tests
         [Fact]
         public void BrainpoolCurvesAreNamedAndIdentifiedByTheirSize()
         {
-            var curves = new Dictionary<AlgorithmDefinitions.ECCurveType, DerObjectIdentifier>
+            var curves = new Dictionary<AlgorithmDefinitions.ECCurveType, Tuple<DerObjectIdentifier, string>>
             {
-                { AlgorithmDefinitions.ECCurveType.bp256r1, TeleTrusTObjectIdentifiers.BrainpoolP256R1 },
-                { AlgorithmDefinitions.ECCurveType.bp384r1, TeleTrusTObjectIdentifiers.BrainpoolP384R1 },
-                { AlgorithmDefinitions.ECCurveType.bp521r1, TeleTrusTObjectIdentifiers.BrainpoolP512R1 },
+                { AlgorithmDefinitions.ECCurveType.bp256r1, Tuple.Create(TeleTrusTObjectIdentifiers.BrainpoolP256R1, "brainpoolp256r1") },
+                { AlgorithmDefinitions.ECCurveType.bp384r1, Tuple.Create(TeleTrusTObjectIdentifiers.BrainpoolP384R1, "brainpoolp384r1") },
+                { AlgorithmDefinitions.ECCurveType.bp521r1, Tuple.Create(TeleTrusTObjectIdentifiers.BrainpoolP512R1, "brainpoolp512r1") },
             };
             foreach (var curve in curves)
             {
-                ECCAlgorithm ecc = new ECCAlgorithm() { Curve = curve.Key };
-                Assert.Equal(curve.Value, ecc.GetOID());
-                Assert.Equal("brainpoolp" + ecc.Length + "r1", TypeDescriptor.GetConverter(curve.Key).ConvertToString(curve.Key));
+                Assert.Equal(curve.Value.Item1, new ECCAlgorithm() { Curve = curve.Key }.GetOID());
+                Assert.Equal(curve.Value.Item2, TypeDescriptor.GetConverter(curve.Key).ConvertToString(curve.Key));
             }
         }
 

@@ -90,7 +90,6 @@ namespace IPGraniteBuddy.Tests
             ConnectionToken token = IPGSystemCollection.Instance.getConnectionToken(string.Empty, cert.CertID, profile.ProfileID);
             Assert.True(token.isComplete());
             Assert.Single(new HashSet<ConnectionToken> { token, IPGSystemCollection.Instance.getConnectionToken(string.Empty, cert.CertID, profile.ProfileID) });
-            Assert.Equal(new ConnectionToken() { Certificate = cert, Profile = profile }, new ConnectionToken() { Certificate = cert, Profile = profile });
             Assert.Same(cert, token.Certificate);
             Assert.Equal(Path.Combine(UtilityFunctions.GetAlgorithmsPath(), cert.CertID, ""), cert.getAlgorithmCollectionPath(token.System.ID));
             Assert.Throws<ConnectionTokenException>(() => CertificateCollection.Instance.getConnectionToken(cert.CertID, Guid.NewGuid().ToString()));

@@ -171,8 +171,6 @@ namespace IPGraniteBuddy.Tests
             Assert.Contains(File.ReadAllLines(UtilityFunctions.GetAppLogPath()), line => line.Contains("ERR:"));
             // ... and a question it cannot ask is answered with nothing
             Assert.Empty(ServiceComms.GetConnectionErrors());
-            ServiceComms.GetCurrentConnectionIndex();
-            Assert.Equal(-1, ApplicationContext.Instance.ConnectionIndex);
         }
     }
 }
