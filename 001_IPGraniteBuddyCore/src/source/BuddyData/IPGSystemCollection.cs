@@ -61,9 +61,10 @@ namespace BuddyData
             {
                 Logging.AppLogError("IP-Granite system settings error - the system store is recreated: " + e.Message);
                 //Keep the unreadable file beside the new one
-                if (File.Exists(UtilityFunctions.GetIPGSystemJSONPath()))
+                string ipg_sys_file_path = UtilityFunctions.GetIPGSystemJSONPath();
+                if (File.Exists(ipg_sys_file_path))
                 {
-                    File.Copy(UtilityFunctions.GetIPGSystemJSONPath(), UtilityFunctions.GetIPGSystemJSONPath() + ".bak", true);
+                    File.Copy(ipg_sys_file_path, ipg_sys_file_path + ".bak", true);
                 }
                 //Create empty collecction if it does not exist
                 if(IPGSystems == null)

@@ -703,8 +703,9 @@ namespace BuddyOperation
             Stream responseStream = null;
             var requestUri = new Uri(new Uri("http://" + ip), api_prefix + api_version + "/algorithm/" + HttpUtility.UrlEncode(algorithm_id));
 
-            var file_path = Path.GetFullPath(Path.Combine(UtilityFunctions.GetTempPath(), algorithm_id));
-            if (!file_path.StartsWith(Path.GetFullPath(UtilityFunctions.GetTempPath()) + Path.DirectorySeparatorChar))
+            var temp_path = Path.GetFullPath(UtilityFunctions.GetTempPath());
+            var file_path = Path.GetFullPath(Path.Combine(temp_path, algorithm_id));
+            if (!file_path.StartsWith(temp_path + Path.DirectorySeparatorChar))
             {
                 // the id names no folder inside the temporary folder
                 Logging.AppLogWarning(Resources.logManageDataError);
