@@ -216,9 +216,7 @@ namespace RoadWarriorServiceWCF
       try {
         byte[] dataBytes = Convert.FromBase64String(in_data);
         var pemReader = new PemReader(new StringReader(token.KeyPEM));
-        var obj = pemReader.ReadObject();
-
-        AsymmetricCipherKeyPair keys = (AsymmetricCipherKeyPair)obj;
+        AsymmetricCipherKeyPair keys = (AsymmetricCipherKeyPair)pemReader.ReadObject();
 
         if (token.KeyPEM.Contains("RSA") || keys.Private is RsaPrivateCrtKeyParameters)
         {

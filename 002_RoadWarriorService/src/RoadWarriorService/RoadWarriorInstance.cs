@@ -41,9 +41,7 @@ namespace RoadWarriorServiceWCF
             };
 
       management_array.AddRange(this.ConfigStrings);
-      bool success = this.runRoadWarriorProcess(management_array);
-
-      return success;
+      return this.runRoadWarriorProcess(management_array);
     }
 
     private bool runRoadWarriorProcess(List<string> arguments)

@@ -29,7 +29,7 @@ namespace RoadWarriorServiceWCF
         // Notification variables of connection events
         private static readonly List<IRoadWarriorServiceNotification> Callbacks = new List<IRoadWarriorServiceNotification>(); // Active event callbacks
         private static readonly AutoResetEvent ExitingWaitHandle = new AutoResetEvent(false);   // Event that triggers upon exiting the connection
-        private static readonly AutoResetEvent ConnecionWaitHandle = new AutoResetEvent(false); // Event that triggers upon completing the connection
+        private static readonly AutoResetEvent ConnectionWaitHandle = new AutoResetEvent(false); // Event that triggers upon completing the connection
 
         // Flagged connection errors
         private static HashSet<ConnectionErrorTypes> flaggedErrors = new HashSet<ConnectionErrorTypes>();
@@ -127,7 +127,6 @@ namespace RoadWarriorServiceWCF
                                     event_log.LogType);
             }
             catch { }
-            finally { }
         }
         #endregion Logging
 
@@ -195,10 +194,10 @@ namespace RoadWarriorServiceWCF
         // Notify the client that a new Windows user session was detected
         public void SetSessionCompromise(int sessionID)
         {
-            string eventDesciption = "New Windows user session detected (" + sessionID.ToString() + ") while connected.";
+            string eventDescription = "New Windows user session detected (" + sessionID.ToString() + ") while connected.";
 
             EventLog.WriteEntry("IP-Granite Buddy Road Warrior Service",
-                                eventDesciption, 
+                                eventDescription, 
                                 EventLogEntryType.Warning);
 
             // Register session changes
@@ -285,7 +284,7 @@ namespace RoadWarriorServiceWCF
                     if ( RWManagement.sendStart() )
                     {
                         // Wait two seconds for OpenVPN to report back the hold message
-                        ConnecionWaitHandle.WaitOne(new TimeSpan(0, 0, 2));
+                        ConnectionWaitHandle.WaitOne(new TimeSpan(0, 0, 2));
                     }
                     else { closeConnection(true); }
                 }
@@ -314,7 +313,7 @@ namespace RoadWarriorServiceWCF
 
             // Signal that a complete disconnect is taking place
             //    to stop connection attempts the next session
-            ConnecionWaitHandle.Set();
+            ConnectionWaitHandle.Set();
 
             return closeConnection(true);
         }
@@ -597,7 +596,7 @@ namespace RoadWarriorServiceWCF
                         ConnectionState = ConnectionState_t.Connected;
 
                         // We only need to spin the processing thread once
-                        ConnecionWaitHandle.Set();
+                        ConnectionWaitHandle.Set();
 
                         sendConnection(ConnectionIndex);
                         break;
@@ -609,14 +608,14 @@ namespace RoadWarriorServiceWCF
                              event_args.Details[2].StartsWith("exit-with-notification") ||
                              event_args.Details[2].StartsWith("tls-error"))
                         {
-                            if ( ConnectionState == ConnectionState_t.Connecting ) { ConnecionWaitHandle.Set(); }
+                            if ( ConnectionState == ConnectionState_t.Connecting ) { ConnectionWaitHandle.Set(); }
                             ExitingWaitHandle.Set();
                             CancelConnectionAttempts = true;
                             completeCloseConnection();
                         }
                         else
                         {
-                            if ( ConnectionState == ConnectionState_t.Connecting ) { ConnecionWaitHandle.Set(); }
+                            if ( ConnectionState == ConnectionState_t.Connecting ) { ConnectionWaitHandle.Set(); }
                             ExitingWaitHandle.Set();
                             CancelConnectionAttempts = true;
                             completeCloseConnection();
