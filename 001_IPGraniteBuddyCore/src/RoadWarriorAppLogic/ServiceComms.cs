@@ -82,7 +82,7 @@ namespace BuddyOperation
                         connErrors.Add(new ConnectionError() { ErrorMessage = Properties.Resources.srvConnErrorSIGN_ERROR });
                         break;
                     case ConnectionErrorTypes.TLS_UNKNOWN:
-                        connErrors.Add(new ConnectionError() { ErrorMessage = Properties.Resources.srvConnErrorTLS_UNKOWN });
+                        connErrors.Add(new ConnectionError() { ErrorMessage = Properties.Resources.srvConnErrorTLS_UNKNOWN });
                         break;
                     case ConnectionErrorTypes.INVALID_PROTOCOL:
                         connErrors.Add(new ConnectionError() { ErrorMessage = Properties.Resources.srvConnErrorINVALID_PROTOCOL });

@@ -625,9 +625,9 @@ namespace BuddyUI.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Certificate already imported.
         /// </summary>
-        public static string msgCertAlreadyImportedBudy {
+        public static string msgCertAlreadyImportedBody {
             get {
-                return ResourceManager.GetString("msgCertAlreadyImportedBudy", resourceCulture);
+                return ResourceManager.GetString("msgCertAlreadyImportedBody", resourceCulture);
             }
         }
         
@@ -1176,9 +1176,9 @@ namespace BuddyUI.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Incorrect Trust Anchor file!\nPlease check that the file you entered is a valid trust anchor and try again.\n{0}.
         /// </summary>
-        public static string msgTrustAnchorUnkownErrorBody {
+        public static string msgTrustAnchorUnknownErrorBody {
             get {
-                return ResourceManager.GetString("msgTrustAnchorUnkownErrorBody", resourceCulture);
+                return ResourceManager.GetString("msgTrustAnchorUnknownErrorBody", resourceCulture);
             }
         }
         
@@ -1356,9 +1356,9 @@ namespace BuddyUI.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Could not connect due to TLS error. Refer to client log for details.
         /// </summary>
-        public static string srvConnErrorTLS_UNKOWN {
+        public static string srvConnErrorTLS_UNKNOWN {
             get {
-                return ResourceManager.GetString("srvConnErrorTLS_UNKOWN", resourceCulture);
+                return ResourceManager.GetString("srvConnErrorTLS_UNKNOWN", resourceCulture);
             }
         }
         

@@ -382,7 +382,7 @@ namespace BuddyUI
                         view_model.LoadTrustAnchorCollection();
                         break;
                     case 1: //! Proposed root CA certificate already imported
-                        MessageBox.Show(Properties.Resources.msgCertAlreadyImportedBudy,
+                        MessageBox.Show(Properties.Resources.msgCertAlreadyImportedBody,
                             Properties.Resources.msgCertDuplicateTitle, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         break;
                     case 2: //! Proposed root CA certificate has expired
@@ -400,7 +400,7 @@ namespace BuddyUI
                         view_model.LoadTrustAnchorCollection();
                         break;
                     default:
-                        MessageBox.Show(Properties.Resources.msgTrustAnchorUnkownErrorBody, Properties.Resources.msgTrustAnchorTitleError,
+                        MessageBox.Show(Properties.Resources.msgTrustAnchorUnknownErrorBody, Properties.Resources.msgTrustAnchorTitleError,
                             MessageBoxButton.OK, MessageBoxImage.Hand);
                         break;
                 }
