@@ -39,7 +39,7 @@ namespace BuddyOperation
             public static extern int setNDPWorkPath(IntPtr ndp, [MarshalAs(UnmanagedType.LPStr)] string workPath);
 
             [DllImport("ndpp.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl, BestFitMapping = false)]
-            public static extern IntPtr getNDPMetaData(IntPtr ndp, ref IntPtr length);
+            public static extern IntPtr getNDPMetaData(IntPtr ndp, ref IntPtr metadata);
 
             [DllImport("ndpp.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl, BestFitMapping = false)]
             public static extern void setNDPPassword(IntPtr ndp, [MarshalAs(UnmanagedType.LPStr)] string password);

@@ -240,7 +240,7 @@ namespace BuddyData.Algorithms
         }
 
         /// <summary>
-        /// Get a stepper through the algorithm collection.
+        /// Get an enumerator for the algorithm collection.
         /// </summary>
         /// <returns></returns>
         public HashSet<Algorithm>.Enumerator GetEnumerator()
@@ -521,11 +521,11 @@ namespace BuddyData.Algorithms
                 {
                     var handle = NativeMethods.loadNDPFromFile(bcp_path);
 
-                    if (NativeMethods.getNDPProductID(handle) == 1)
+                    if (NativeMethods.getNDPProductID(handle) == NativeMethods.NDP_PRODID_IPGRANITE)
                     {
-                        var app_ids = NativeMethods.getNDPAppID(handle);
-                        if (app_ids == 4
-                         || app_ids == 5)
+                        var app_id = NativeMethods.getNDPAppID(handle);
+                        if (app_id == NativeMethods.ndpType_CustomAlg
+                         || app_id == NativeMethods.ndpType_WinBuddyCustomAlg)
                         {
                             NativeMethods.setNDPWorkPath(handle, work_area);
 
@@ -535,15 +535,14 @@ namespace BuddyData.Algorithms
                             }
 
                             IntPtr metadata = IntPtr.Zero;
-                            var meta_length = NativeMethods.getNDPMetaData(handle, ref metadata);
+                            NativeMethods.getNDPMetaData(handle, ref metadata);
                             meta_data = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(metadata);
 
-                            IntPtr working_path = IntPtr.Zero;
-                            string resourcePath = string.Empty;
-                            NativeMethods.getNDPData(handle, ref working_path, IntPtr.Zero);
-                            resourcePath = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(working_path);
-                            if (System.IO.File.Exists(resourcePath) && tar_stream == null)
-                                tar_stream = new FileStream(resourcePath, FileMode.Open);
+                            IntPtr extracted_file = IntPtr.Zero;
+                            NativeMethods.getNDPData(handle, ref extracted_file, IntPtr.Zero);
+                            string extracted_file_path = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(extracted_file);
+                            if (System.IO.File.Exists(extracted_file_path) && tar_stream == null)
+                                tar_stream = new FileStream(extracted_file_path, FileMode.Open);
 
                             if (tar_stream == null)
                             {
@@ -589,10 +588,8 @@ namespace BuddyData.Algorithms
             {
                 if (!string.IsNullOrEmpty(alg_meta_data))
                 {
-                    XDocument alg_doc = new XDocument();
-
                     // They are adding algorithm XML nested, so they'll be CustomAlgorithm
-                    alg_doc = XDocument.Load(new StringReader(alg_meta_data));
+                    XDocument alg_doc = XDocument.Load(new StringReader(alg_meta_data));
 
                     if (alg_doc != null)
                     {

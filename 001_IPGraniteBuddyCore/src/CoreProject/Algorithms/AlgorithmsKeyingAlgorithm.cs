@@ -118,14 +118,14 @@ namespace BuddyData.Algorithms
         public ECCAlgorithm() : base()
         {
             this.name = "EC";
-            this.signature_name = "ECDSA"; ;
+            this.signature_name = "ECDSA";
             this.Curves = new List<AlgorithmDefinitions.ECCurveType>();
         }
 
         public ECCAlgorithm(bool withDefaultCurves) : base()
         {
             this.name = "EC";
-            this.signature_name = "ECDSA"; ;
+            this.signature_name = "ECDSA";
             this.Curves = new List<AlgorithmDefinitions.ECCurveType>();
             if (withDefaultCurves)
             {

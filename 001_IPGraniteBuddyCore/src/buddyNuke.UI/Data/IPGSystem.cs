@@ -72,17 +72,17 @@ namespace BuddyData
         {
             if (CertificateIDs.Contains(certificate_id))
             {
-                ConnectionToken cpt;
+                ConnectionToken token;
                 try
                 {
-                    cpt = CertificateCollection.Instance.getConnectionToken(certificate_id, profile_id);
+                    token = CertificateCollection.Instance.getConnectionToken(certificate_id, profile_id);
                 }
                 catch
                 {
-                    cpt = new ConnectionToken();
+                    token = new ConnectionToken();
                 }
-                cpt.System = this;
-                return cpt;
+                token.System = this;
+                return token;
             }
 
             return null;

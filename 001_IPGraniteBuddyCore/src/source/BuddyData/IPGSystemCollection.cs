@@ -140,9 +140,9 @@ namespace BuddyData
 
         public void add(string id, string name, DateTime lastUpdate)
         {
-            IPGSystem ips = new IPGSystem(id, name, lastUpdate);
+            IPGSystem system = new IPGSystem(id, name, lastUpdate);
 
-            if(IPGSystems.Add(ips))
+            if(IPGSystems.Add(system))
             {
                 saveToJSON();
             }
@@ -313,7 +313,7 @@ namespace BuddyData
         }
 
         //Certificates
-        public HashSet<string> getCertficatesInSystem(string system_id)
+        public HashSet<string> getCertificatesInSystem(string system_id)
         {
             foreach (IPGSystem system in IPGSystems)
             {
@@ -457,18 +457,18 @@ namespace BuddyData
             {
                 if (system.CertificateIDs.Contains(cert_id))
                 {
-                    bool findid = true;
+                    bool algorithm_unused = true;
                     foreach (string certificate_id in system.CertificateIDs)
                     {
                         BuddyCertificate bCert = CertificateCollection.Instance.getCertificate(certificate_id);
 
                         if (bCert != null && bCert.hasAlgorithm(algorithm_id))
                         {
-                            findid = false;
+                            algorithm_unused = false;
                             break;
                         }
                     }
-                    if (findid)
+                    if (algorithm_unused)
                     {
                         system.AlgorithmIDs.Remove(algorithm_id);
                         saveToJSON();
@@ -523,7 +523,7 @@ namespace BuddyData
             {
                 if(system.CertificateIDs.Contains(cert_id))
                 {
-                    bool findid = true;
+                    bool profile_unused = true;
                     foreach (string certificate_id in system.CertificateIDs)
                     {
                         if (!cert_id.Equals(certificate_id))
@@ -532,12 +532,12 @@ namespace BuddyData
 
                             if (bCert != null && bCert.ProfileIDs.Contains(profile_id))
                             {
-                                findid = false;
+                                profile_unused = false;
                                 break;
                             }
                         }
                     }
-                    if (findid)
+                    if (profile_unused)
                     {
                         system.ProfileIDs.Remove(profile_id);
                         saveToJSON();

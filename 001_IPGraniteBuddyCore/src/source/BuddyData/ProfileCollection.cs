@@ -65,12 +65,12 @@ namespace BuddyData
 
             if (!File.Exists(prof_xml))
             {
-                XDocument declaration = new XDocument(
+                XDocument default_doc = new XDocument(
                     new XDeclaration("1.0", "utf-8", "yes"),
                     new XComment("IP-Granite Buddy profile list - do not modify!"),
                     new XElement("Profiles")
                     );
-                declaration.Save(prof_xml);
+                default_doc.Save(prof_xml);
             }
 
             return prof_xml;
@@ -78,10 +78,10 @@ namespace BuddyData
 
         private void loadFromXML(List<string> profileIDs)
         {
-            XDocument xmlapp = XDocument.Load(getProfileXMLSafePath());
+            XDocument profiles_doc = XDocument.Load(getProfileXMLSafePath());
             XElement root;
 
-            root = xmlapp.Element("Profiles");
+            root = profiles_doc.Element("Profiles");
             foreach (XElement profile_element in root.Elements())
             {
                 //Create Profile
