@@ -47,7 +47,7 @@ namespace BuddyUI
                 throw new System.IO.FileNotFoundException();
             }
 
-            this.Dispatcher.Invoke( new Action( () =>
+            this.Dispatcher.Invoke( () =>
             {
                 if ( logView == null )
                     return;     // the window has closed
@@ -57,7 +57,7 @@ namespace BuddyUI
                     var textRange = new TextRange( logView.Document.ContentStart, logView.Document.ContentEnd );
                     textRange.Load( fs, System.Windows.DataFormats.Text );
                 }
-            } ) );
+            } );
         }
 
         private void windowClosing( object sender, System.ComponentModel.CancelEventArgs e )

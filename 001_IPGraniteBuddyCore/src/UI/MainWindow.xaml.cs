@@ -200,8 +200,7 @@ namespace BuddyUI
 
             if (!e.Cancel)
             {
-                WaitingDialog wait = new WaitingDialog();
-                DialogHelper.ShowDialog(this, wait);
+                DialogHelper.ShowDialog(this, new WaitingDialog());
             }
            
         }

@@ -15,8 +15,8 @@ public sealed class CertificateMigratedConverter : BuddyValueConverter {
     /// </summary>
     public override object Convert ( object value, Type targetType, object parameter, CultureInfo culture ) {
         if ( value != null && value.GetType() == typeof( BuddyCertificate ) ) {
-            BuddyCertificate local = (BuddyCertificate)value;
-            if ( local.Migrated && local.Issuer == null ) {
+            BuddyCertificate certificate = (BuddyCertificate)value;
+            if ( certificate.Migrated && certificate.Issuer == null ) {
                 return Visibility.Visible;
             }
         }

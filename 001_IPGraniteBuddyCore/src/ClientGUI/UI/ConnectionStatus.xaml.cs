@@ -234,16 +234,16 @@ public partial class ConnectionStatus : Window {
     }
 
     private void connectivityDoWork ( object sender, DoWorkEventArgs e ) {
-        Connection cons = ( Connection )e.Argument;
+        Connection connection = ( Connection )e.Argument;
 
-        cons.ConnectivityStatus = Connection.ConnectivityStatuses.Busy;
+        connection.ConnectivityStatus = Connection.ConnectivityStatuses.Busy;
 
         bool result;
-        if ( cons.Protocol == Connection.Protocols.UDP ) {
-            result = UtilityFunctions.IsOpenVpnUdpPortOpen( cons.GatewayAddress, System.Convert.ToInt32( cons.PortString, 10 ), 5000 );
+        if ( connection.Protocol == Connection.Protocols.UDP ) {
+            result = UtilityFunctions.IsOpenVpnUdpPortOpen( connection.GatewayAddress, System.Convert.ToInt32( connection.PortString, 10 ), 5000 );
         }
         else {
-            result = UtilityFunctions.IsTcpPortOpen( cons.GatewayAddress, System.Convert.ToInt32( cons.PortString, 10 ) );
+            result = UtilityFunctions.IsTcpPortOpen( connection.GatewayAddress, System.Convert.ToInt32( connection.PortString, 10 ) );
         }
 
         if ( ( (BackgroundWorker)sender ).CancellationPending ) {
@@ -251,7 +251,7 @@ public partial class ConnectionStatus : Window {
             return;
         }
 
-        cons.ConnectivityStatus = result ? Connection.ConnectivityStatuses.Ok : Connection.ConnectivityStatuses.Error;
+        connection.ConnectivityStatus = result ? Connection.ConnectivityStatuses.Ok : Connection.ConnectivityStatuses.Error;
 
         e.Result = result;
     }
@@ -268,8 +268,8 @@ public partial class ConnectionStatus : Window {
         if ( ConnectivityBWs.Count == 0 ) {
             int con_count = 0;
 
-            foreach ( Connection cons in view_model.Connections ) {
-                if ( cons.ConnectivityStatus == Connection.ConnectivityStatuses.Ok ) {
+            foreach ( Connection connection in view_model.Connections ) {
+                if ( connection.ConnectivityStatus == Connection.ConnectivityStatuses.Ok ) {
                     con_count++;
                 }
             }
@@ -366,8 +366,8 @@ public partial class ConnectionStatus : Window {
             }
 
             // populate the lists from the profile selected
-            foreach ( Connection cons in profile.getOrderedConnections() ) {
-                Connections.Add( cons );
+            foreach ( Connection connection in profile.getOrderedConnections() ) {
+                Connections.Add( connection );
             }
         }
     }

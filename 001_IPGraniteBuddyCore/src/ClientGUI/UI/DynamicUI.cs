@@ -74,7 +74,7 @@ static class BuddyDynamicUI {
 
     /// <summary> Three standard combo boxes boilerplate code. </summary>
     public static ComboBox createBoundComboBox ( string sourceString, string selectedItemString, string editable ) {
-        ComboBox localField = new ComboBox {
+        ComboBox comboBox = new ComboBox {
             HorizontalContentAlignment = HorizontalAlignment.Left,
             Margin = new Thickness( 5, 5, 10, 5 ),
             IsTextSearchEnabled = true,
@@ -87,20 +87,20 @@ static class BuddyDynamicUI {
             Path = new PropertyPath( sourceString ),
             UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
         };
-        localField.SetBinding( ItemsControl.ItemsSourceProperty, binding );
+        comboBox.SetBinding( ItemsControl.ItemsSourceProperty, binding );
 
         Binding selectedItem = new Binding {
             Path = new PropertyPath( selectedItemString ),
             UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
         };
-        localField.SetBinding( Selector.SelectedItemProperty, selectedItem );
+        comboBox.SetBinding( Selector.SelectedItemProperty, selectedItem );
 
         Binding enabled = new Binding {
             Path = new PropertyPath( editable ),
             UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
         };
-        localField.SetBinding( ComboBox.IsEnabledProperty, enabled );
-        return localField;
+        comboBox.SetBinding( ComboBox.IsEnabledProperty, enabled );
+        return comboBox;
     }
 
     /// <summary> The country code template is a common occurrence in this dialog. </summary>

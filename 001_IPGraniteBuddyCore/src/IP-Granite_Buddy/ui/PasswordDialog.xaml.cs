@@ -107,9 +107,6 @@ namespace BuddyUI {
 				get { return this.cancel_enabled; }
 				set { setProperty(ref this.cancel_enabled, value); }
 			}
-
-			public ViewModel() : base() {
-			}
 		}
 
 		public static RoutedCommand CmdOk = new RoutedCommand();

@@ -78,7 +78,7 @@ namespace BuddyUI
 			{	// Loop through and try to find the matching certificate in our list
 				foreach (BuddyCertificate c in view_model.Certificates) 
 				{
-					if (((object)c)==((object)select))
+					if (c == select)
 				{
 						view_model.SelectedCertificate = c;
 						break;
@@ -530,10 +530,10 @@ namespace BuddyUI
 					dlg = new CSREditor(CSREditor.Types.Edit, view_model.SelectedCSR);
 					break;
                 case CmdParamCSRActions.CloneCert:	// CSR with ability to loose subject alt names
-                    dlg = new CSREditor(CSREditor.Types.Edit, (Certificate)view_model.SelectedCertificate);
+                    dlg = new CSREditor(CSREditor.Types.Edit, view_model.SelectedCertificate);
                     break;
 				case CmdParamCSRActions.RenewCert:
-					dlg = new CSREditor(CSREditor.Types.Renew, (Certificate)view_model.SelectedCertificate);
+					dlg = new CSREditor(CSREditor.Types.Renew, view_model.SelectedCertificate);
 					break;
 				case CmdParamCSRActions.CloneChainCert:	// CSR with ability to loose subject alt names
 					dlg = new CSREditor(CSREditor.Types.Edit, view_model.SelectedChainCertificate);
@@ -548,11 +548,11 @@ namespace BuddyUI
 
                 if (res == true)
 				{
-					this.Dispatcher.Invoke((System.Action)(() =>
+					this.Dispatcher.Invoke(() =>
 						{
 							view_model.LoadCSRCollection();
 						}
-					));
+					);
 				}
 			}
         }

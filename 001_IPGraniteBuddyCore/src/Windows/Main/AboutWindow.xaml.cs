@@ -133,8 +133,7 @@ namespace BuddyUI
 
     private void onSWUpdateStateEvent(object sender, BuddySettings.SWUpdateStateEventArgs e)
     {
-      BuddySettings.SWUpdateStates state = e.new_value;
-      view_model.UpdateButton = state;
+      view_model.UpdateButton = e.new_value;
     }
 
   } // class AboutWindow

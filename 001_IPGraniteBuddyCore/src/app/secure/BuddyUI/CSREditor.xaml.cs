@@ -161,8 +161,7 @@ namespace BuddyUI
                     csr_to_create.MessageDigest = view_model.SelectedHashAlgorithm;
                     csr_to_create.KeyAlgorithm = view_model.SelectedKeyingAlgorithm;
                     csr_to_create.GenerationDateUTC = DateTime.UtcNow;
-                    WaitingDialog w = new WaitingDialog(csr_to_create, p.NewPassword);
-                    DialogHelper.ShowDialog(this, w);
+                    DialogHelper.ShowDialog(this, new WaitingDialog(csr_to_create, p.NewPassword));
                     DialogResult = true;
                 }
                 catch (ApplicationException)
@@ -274,12 +273,12 @@ namespace BuddyUI
             {
                 loadTemplate(true);
                 EnableComboBoxes = true;
-                Countries = new ObservableCollection<RegionInfo>(GetCountryNames());
+                Countries = new ObservableCollection<RegionInfo>(GetCountries());
             }
             public ViewModel(BuddyData.PKI.CSR cloned_csr)
             {
                 EnableComboBoxes = true;
-                Countries = new ObservableCollection<RegionInfo>(GetCountryNames());
+                Countries = new ObservableCollection<RegionInfo>(GetCountries());
                 loadTemplate(true);
                 if (cloned_csr != null)
                 {
@@ -319,7 +318,7 @@ namespace BuddyUI
             public ViewModel(BuddyData.PKI.Certificate cert_to_clone, bool withDNQ)
             {
                 EnableComboBoxes = true;
-                Countries = new ObservableCollection<RegionInfo>(GetCountryNames());
+                Countries = new ObservableCollection<RegionInfo>(GetCountries());
                 loadTemplate(withDNQ);
                 if (cert_to_clone != null)
                 {
@@ -357,7 +356,7 @@ namespace BuddyUI
                     }
                 }
             }
-            private static List<RegionInfo> GetCountryNames()
+            private static List<RegionInfo> GetCountries()
             {
                 return CultureInfo.GetCultures(CultureTypes.SpecificCultures).Select(cult => new RegionInfo(cult.Name))
                     .Distinct().OrderBy(q => q.EnglishName).ToList();
