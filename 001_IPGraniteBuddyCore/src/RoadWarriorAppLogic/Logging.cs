@@ -19,7 +19,7 @@ namespace BuddyOperation
         private static readonly List<Tuple<string, string, ConnectionLog>> ConnectionLogList = new List<Tuple<string, string, ConnectionLog>>();   // log path, source, entry
         private static bool waiting = false;
 
-        public static async void ConnectionLog(TokenIDs ids, int connection, ConnectionLog log)
+        public static async void ConnectionLog(TokenIDs ids, int connection_index, ConnectionLog log)
         {
             ConnectionToken token = null;
             try
@@ -34,12 +34,11 @@ namespace BuddyOperation
                 return;
 
             var connections = token.Profile.getOrderedConnections();
-            if (connection < 0 || connection >= connections.Count)
+            if (connection_index < 0 || connection_index >= connections.Count)
                 return;
             
             var path = string.Copy(token.getLogPath());
-            var source = string.Empty;
-            source = string.Copy(connections[connection].GatewayAddress + ":" + connections[connection].PortString);
+            var source = string.Copy(connections[connection_index].GatewayAddress + ":" + connections[connection_index].PortString);
             lock (ConnectionLogList)
             {
                 ConnectionLogList.Add(new Tuple<string, string, ConnectionLog>(path, source, log));

@@ -130,11 +130,11 @@ namespace BuddyOperation
         private static TokenInfo GenerateTokenInfo(ConnectionToken token)
         {
             String certChain = String.Empty;
-            BuddyData.PKI.Certificate issuer = token.Certificate;
-            while(issuer.Issuer != null)
+            BuddyData.PKI.Certificate chainCert = token.Certificate;
+            while(chainCert.Issuer != null)
             {
-                certChain += issuer.LocalCertPEM + "\n";
-                issuer = issuer.Issuer;
+                certChain += chainCert.LocalCertPEM + "\n";
+                chainCert = chainCert.Issuer;
             }
             return new TokenInfo()
             {
