@@ -22,7 +22,7 @@ namespace RoadWarriorService.Tests
     public const string ManagementIP = "10.8.0.1";
 
     public static readonly string Root = findRoot();
-    public static readonly string ServiceDir = Path.Combine(Root, "002_RoadWarriorService", "bin",
+    public static readonly string ServiceDir = Path.Combine(Root, "RoadWarriorService", "bin",
       AppDomain.CurrentDomain.BaseDirectory.Contains("/Release/") ? "Release" : "Debug", "net48");
 
     // The test assemblies run at once: each takes its turn with the one service by holding this port
